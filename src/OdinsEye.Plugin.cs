@@ -18,6 +18,7 @@ namespace OdinsEye
     /// are null or contain destroyed Unity objects (which bypass standard C# null checks).
     /// </summary>
     [HarmonyPatch(typeof(WearNTear), "UpdateBiome")]
+    [HarmonyPatchCategory(OdinsEyePlugin.PluginGUID)]
     public static class WearNTear_UpdateBiome_Patch
     {
         private static readonly AccessTools.FieldRef<WearNTear, List<Renderer>> s_renderersRef = 
@@ -49,6 +50,7 @@ namespace OdinsEye
     }
 
     [HarmonyPatch(typeof(WearNTear), "Awake")]
+    [HarmonyPatchCategory(OdinsEyePlugin.PluginGUID)]
     public static class WearNTear_Awake_Patch
     {
         private static readonly AccessTools.FieldRef<WearNTear, List<Renderer>> s_renderersRef = 
@@ -139,7 +141,7 @@ namespace OdinsEye
                 m_harmony = new Harmony(PluginGUID);
                 // A patching failure is only logged; pieces and the web GUI still start without
                 // the renderer fixes.
-                m_harmony.PatchAll();
+                m_harmony.PatchCategory(typeof(OdinsEyePlugin).Assembly, PluginGUID);
                 Log.LogInfo("Odin's Eye: Harmony patches applied.");
             }
             catch (Exception ex)

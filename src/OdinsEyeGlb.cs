@@ -516,6 +516,15 @@ namespace OdinsEye
             return Shader.Find("Diffuse") ?? Shader.Find("Unlit/Texture");
         }
 
+        /// <summary>
+        /// The shader a screen surface shows a render texture with: unlit, so the picture is not
+        /// darkened by the scene's light. Falls back to the piece shader's lookup.
+        /// </summary>
+        public static Shader FindScreenShader()
+        {
+            return Shader.Find("Unlit/Texture") ?? FindPieceShader();
+        }
+
         private static Vector3[] ReadVec3Accessor(GLTFAccessor accessor, GLTFBufferView[] bufferViews, byte[] binData)
         {
             if (accessor == null || accessor.bufferView < 0 || accessor.bufferView >= bufferViews.Length) return null;

@@ -445,7 +445,7 @@ namespace OdinsEye
                 return false;
             }
 
-            ScryingSession.StartScrying(this, GetActiveCamera());
+            ScryingSession.StartScrying(null, GetActiveCamera());
             return true;
         }
 

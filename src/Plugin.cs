@@ -130,7 +130,7 @@ namespace OdinsEye
             _menuObject.AddComponent<Hotkeys>();
 
             _harmony = new Harmony(Guid);
-            _harmony.PatchAll(typeof(Plugin).Assembly);
+            _harmony.PatchAllUncategorized(typeof(Plugin).Assembly);
 
             Logger.LogInfo($"Loaded. Menu key: {MenuKey.Value}");
         }

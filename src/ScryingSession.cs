@@ -288,6 +288,7 @@ namespace OdinsEye
     }
 
     [HarmonyPatch(typeof(GameCamera), "LateUpdate")]
+    [HarmonyPatchCategory(OdinsEyePlugin.PluginGUID)]
     public static class GameCamera_LateUpdate_Patch
     {
         private static readonly System.Reflection.MethodInfo s_updateListner = 
@@ -334,6 +335,7 @@ namespace OdinsEye
     }
 
     [HarmonyPatch(typeof(PlayerController), "TakeInput")]
+    [HarmonyPatchCategory(OdinsEyePlugin.PluginGUID)]
     public static class PlayerController_TakeInput_Patch
     {
         /// <summary>
@@ -352,6 +354,7 @@ namespace OdinsEye
     }
 
     [HarmonyPatch(typeof(PlayerController), "InInventoryEtc")]
+    [HarmonyPatchCategory(OdinsEyePlugin.PluginGUID)]
     public static class PlayerController_InInventoryEtc_Patch
     {
         public static void Postfix(ref bool __result)
@@ -366,6 +369,7 @@ namespace OdinsEye
     }
 
     [HarmonyPatch(typeof(Player), "TakeInput")]
+    [HarmonyPatchCategory(OdinsEyePlugin.PluginGUID)]
     public static class Player_TakeInput_Patch
     {
         public static bool Prefix(ref bool __result)

@@ -93,6 +93,15 @@ namespace UnityEngine
             if (!s_destroyQueue.Contains(o)) s_destroyQueue.Add(o);
         }
 
+        /// <summary>Destroys every object of the scene, as loading another scene does; objects
+        /// kept with DontDestroyOnLoad stay.</summary>
+        public static void UnloadScene()
+        {
+            foreach (var go in Object.Live.OfType<GameObject>().ToArray())
+                if (!go.m_destroyed && go.transform.parent == null && !go.m_dontDestroyOnLoad) go.DestroyNow();
+            s_destroyQueue.Clear();
+        }
+
         // ---------------------------------------------------------------- frames
 
         /// <summary>Runs before each frame's scripts: the game stand-in hooks its own per-frame work here.</summary>
@@ -178,6 +187,8 @@ namespace UnityEngine
         /// <summary>The pointer in GUI coordinates: pixels from the top-left corner.</summary>
         public static Vector2 pointer = new Vector2(Screen.width / 2f, Screen.height / 2f);
 
+        /// <summary>The characters typed this frame.</summary>
+        public static string inputString { get; private set; } = "";
         public static Vector3 mousePosition => new Vector3(pointer.x, Screen.height - pointer.y, 0f);
         public static Vector2 mouseScrollDelta => new Vector2(0f, s_wheel * 10f);
         public static bool anyKey => s_held.Count > 0;
@@ -216,6 +227,7 @@ namespace UnityEngine
         /// <summary>Typed characters, as the key events IMGUI gets for text.</summary>
         public static void Type(string text) => Later(0, () =>
         {
+            inputString += text;
             foreach (char c in text) s_events.Add(new Event { type = EventType.KeyDown, character = c, mousePosition = pointer });
         });
 
@@ -304,6 +316,7 @@ namespace UnityEngine
             s_down.Clear();
             s_up.Clear();
             s_mouseX = s_mouseY = s_wheel = 0f;
+            inputString = "";
         }
     }
 

@@ -1,5 +1,6 @@
 // Stand-in for the engine's IMGUI input event (UnityEngine.dll): what OnGUI sees for each mouse
-// button, key or typed character, and for the repaint pass.
+// button, key or typed character, and for the repaint pass. The mouse position reads in the
+// coordinates of the GUI code running (after GUI.matrix and open groups and scroll views).
 namespace UnityEngine
 {
     public enum EventType
@@ -23,7 +24,9 @@ namespace UnityEngine
         public EventType rawType { get; private set; }
         public KeyCode keyCode { get; set; }
         public char character { get; set; }
-        public Vector2 mousePosition { get; set; }
+        /// <summary>The pointer on the screen: pixels from the top-left corner.</summary>
+        internal Vector2 screenMouse;
+        public Vector2 mousePosition { get => IMGUI.ToLocal(screenMouse); set => screenMouse = IMGUI.ToScreen(value); }
         public Vector2 delta { get; set; }
         public int button { get; set; }
         public int clickCount { get; set; }

@@ -58,7 +58,12 @@ namespace UnityEngine
             Live.Remove(this);
         }
 
-        public static void DontDestroyOnLoad(Object target) { }
+        /// <summary>Keeps the object when the scene is unloaded (see Engine.UnloadScene).</summary>
+        public static void DontDestroyOnLoad(Object target)
+        {
+            var go = target is Component c ? c.gameObject : target as GameObject;
+            if (go != null) go.transform.root.gameObject.m_dontDestroyOnLoad = true;
+        }
 
         public static T Instantiate<T>(T original) where T : Object => (T)Cloner.Clone(original, null, null, null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Cloner.Clone(original, parent, null, null);
@@ -163,11 +168,17 @@ namespace UnityEngine
             Live.OfType<GameObject>().FirstOrDefault(g => g.name == name && g.activeInHierarchy);
     }
 
+    public class MissingReferenceException : Exception
+    {
+        public MissingReferenceException(string message) : base(message) { }
+    }
+
     public class Component : Object
     {
         internal GameObject m_gameObject;
-        public GameObject gameObject => m_gameObject;
-        public Transform transform => m_gameObject?.transform;
+        /// <summary>Like the engine, a destroyed component throws when its object is asked for.</summary>
+        public GameObject gameObject => !m_destroyed ? m_gameObject : throw new MissingReferenceException("The object of type '" + GetType().Name + "' has been destroyed but you are still trying to access it.");
+        public Transform transform => gameObject?.transform;
         public override string name { get => m_gameObject != null ? m_gameObject.name : base.name; set { if (m_gameObject != null) m_gameObject.name = value; } }
         public string tag { get => m_gameObject.tag; set => m_gameObject.tag = value; }
         public bool CompareTag(string t) => m_gameObject.tag == t;
@@ -411,5 +422,6 @@ namespace UnityEngine
     public partial class GameObject
     {
         internal void SetActiveSilently(bool value) => _activeSelf = value;
+        internal bool m_dontDestroyOnLoad;
     }
 }
