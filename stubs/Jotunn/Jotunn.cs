@@ -72,11 +72,20 @@ namespace Jotunn.Managers
 
         readonly Dictionary<string, GameObject> m_prefabs = new Dictionary<string, GameObject>();
         GameObject m_container;
+        ZNetScene m_scene;
         bool m_raised;
 
+        /// <summary>Each world's new ZNetScene and ObjectDB get the held prefabs and pieces again.</summary>
         internal void CheckVanillaPrefabs()
         {
-            if (m_raised || ZNetScene.instance == null || ObjectDB.instance == null) return;
+            if (ZNetScene.instance == null || ObjectDB.instance == null) return;
+            if (ZNetScene.instance != m_scene)
+            {
+                m_scene = ZNetScene.instance;
+                foreach (var prefab in m_prefabs.Values) m_scene.AddPrefab(prefab);
+                PieceManager.Instance.RegisterInPieceTables();
+            }
+            if (m_raised) return;
             m_raised = true;
             OnVanillaPrefabsAvailable?.Invoke();
         }
@@ -133,6 +142,13 @@ namespace Jotunn.Managers
             m_pieces.Add(customPiece);
             PrefabManager.Instance.AddPrefab(customPiece.PiecePrefab);
             return true;
+        }
+
+        internal void RegisterInPieceTables()
+        {
+            foreach (var piece in m_pieces)
+                if (piece.PieceTable != null && GetPieceTable(piece.PieceTable) != null)
+                    RegisterPieceInPieceTable(piece.PiecePrefab, piece.PieceTable, piece.Category);
         }
 
         /// <summary>Puts a piece in the named tool's piece table ("Hammer") under a category.</summary>

@@ -207,6 +207,8 @@ public static class WorldFile
                 return slot;
             }).ToArray();
         if (typeof(Component).IsAssignableFrom(type)) return Find((string)t)?.GetComponent(type);
+        // A single value where a list is wanted is a list of one.
+        if ((type.IsArray || typeof(System.Collections.IList).IsAssignableFrom(type)) && !(t is JArray)) t = new JArray(t);
         if (type.IsArray)
         {
             var items = ((JArray)t).Select(e => Convert(e, type.GetElementType(), owner, on)).ToArray();

@@ -1,0 +1,73 @@
+// The plugins, started once for all tests as the chainloader starts them, with a free web port
+// set in their config file first; each test loads the sample world afresh (with its own edits) and
+// plays input lines as the example takes them.
+using System.Globalization;
+using System.Net;
+using System.Net.Sockets;
+using BepInEx;
+using Newtonsoft.Json.Linq;
+using OdinsEye.Example;
+using UnityEngine;
+
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+namespace OdinsEye.Tests
+{
+    static class Session
+    {
+        public static readonly Host Host;
+        public static readonly int WebPort;
+        static readonly string WorldJson = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "world.json"));
+
+        static Session()
+        {
+            Host = new Host(Path.Combine(Path.GetTempPath(), "odinseye-tests-" + Guid.NewGuid().ToString("N")));
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            WebPort = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            File.WriteAllText(Path.Combine(Paths.ConfigPath, OdinsEyePlugin.PluginGUID + ".cfg"), $"[1 - General]\nWebPort = {WebPort}\n");
+            Host.Start(WorldJson);
+        }
+
+        /// <summary>The sample world, edited, with the window closed and the mod's own cheats off.</summary>
+        public static void Load(Action<JObject> edit = null)
+        {
+            var world = JObject.Parse(WorldJson);
+            edit?.Invoke(world);
+            Menu.Close();
+            OdinsEye.Cheats.ResetAll();
+            Commands.LastCommand = Commands.LastOutput = null;
+            WorldFile.Load(world.ToString());
+            Host.Run("frames 2");
+        }
+
+        /// <summary>Dev commands on and cheats confirmed: every cheat may run.</summary>
+        public static void Cheats(JObject world)
+        {
+            world["devcommands"] = true;
+            world["cheated"] = true;
+        }
+
+        public static string Run(params string[] lines) => string.Concat(lines.Select(Host.Run));
+
+        /// <summary>The controls the last frame drew whose text, without tags, is this.</summary>
+        public static List<GUIRecord.Control> Controls(string text) =>
+            GUIRecord.LastFrame.Where(c => c.PlainText == text || c.Text == text).ToList();
+
+        public static GUIRecord.Control Control(string text) =>
+            Controls(text).FirstOrDefault() ?? throw new Xunit.Sdk.XunitException($"no control \"{text}\" on screen:\n{GUIRecord.Dump()}");
+
+        public static string Click(GUIRecord.Control c) =>
+            Run(string.Format(CultureInfo.InvariantCulture, "click {0} {1}", c.Rect.center.x, c.Rect.center.y));
+
+        public static string Click(string text) => Click(Control(text));
+
+        /// <summary>Opens the window on a tab.</summary>
+        public static void Open(Tab tab)
+        {
+            if (!Menu.IsOpen) Run("key Home");
+            Click(tab.ToString());
+        }
+    }
+}
