@@ -36,11 +36,11 @@ namespace OdinsEye.Example
             File.WriteAllBytes(Path.Combine(Paths.PluginPath, "console.glb"), Glb.Make(1));
         }
 
-        /// <summary>Loads the world, then the plugins, as the game and its mod loader would.</summary>
+        /// <summary>Loads the world, then every plugin in BepInEx/plugins, as the game and its mod loader would.</summary>
         public void Start(string worldJson)
         {
             WorldFile.Load(worldJson);
-            Chainloader.LoadPlugins(PluginFiles.Select(f => Path.Combine(Paths.PluginPath, f)).ToArray());
+            Chainloader.Start();
             Tick();
         }
 
