@@ -115,7 +115,8 @@ public static class WorldFile
         cameraObject.AddComponent<Camera>();
         cameraObject.AddComponent<GameCamera>();
 
-        LoadPlayer(w["player"] as JObject ?? new JObject(), w, net);
+        // "player": null leaves the world without a local player, as while it loads.
+        if (w["player"]?.Type != JTokenType.Null) LoadPlayer(w["player"] as JObject ?? new JObject(), w, net);
         foreach (var p in Items(w, "players"))
         {
             var zdo = ZDOMan.instance.CreateNewZDO(Vec(p["pos"]), 555L);

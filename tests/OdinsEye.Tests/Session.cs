@@ -27,6 +27,8 @@ namespace OdinsEye.Tests
             WebPort = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
             File.WriteAllText(Path.Combine(Paths.ConfigPath, OdinsEyePlugin.PluginGUID + ".cfg"), $"[1 - General]\nWebPort = {WebPort}\n");
+            // Installed beside the mod as another mod would be: it holds a plugin whose id says cheat.
+            File.Copy(typeof(Session).Assembly.Location, Path.Combine(Paths.PluginPath, "OdinsEye.Tests.dll"), true);
             Host.Start(WorldJson);
         }
 
