@@ -63,6 +63,14 @@ namespace OdinsEye.Tests
 
         public static string Click(string text) => Click(Control(text));
 
+        /// <summary>Empties the tab's own search box (the last text field drawn) and types this in it.</summary>
+        public static void Search(string text)
+        {
+            var box = GUIRecord.LastFrame.Last(c => c.Kind == "textfield");
+            Click(box);
+            Run(Enumerable.Repeat("key Backspace", box.Text.Length).Append("type " + text).ToArray());
+        }
+
         /// <summary>Opens the window on a tab.</summary>
         public static void Open(Tab tab)
         {
