@@ -199,8 +199,9 @@ public class Smelter : MonoBehaviour
         var prefab = ObjectDB.instance?.GetItemPrefab(Zdo.GetString("SpawnOre"));
         if (amount > 0 && prefab != null)
         {
-            var item = prefab.GetComponent<ItemDrop>().m_itemData;
-            ItemDrop.DropItem(item, amount, transform.position + transform.forward, Quaternion.identity).m_itemData.m_dropPrefab = prefab;
+            var item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
+            item.m_dropPrefab = prefab;
+            ItemDrop.DropItem(item, amount, transform.position + transform.forward, Quaternion.identity);
         }
         Zdo.Set("SpawnOre", "");
         Zdo.Set("SpawnAmount", 0);

@@ -411,7 +411,7 @@ public static class WorldFile
         if (go.GetComponent<Fireplace>() is Fireplace fire) sb.Append($" fuel {F(fire.GetFuel())}");
         if (go.GetComponent<ItemDrop>() is ItemDrop drop) sb.Append($" stack {drop.m_itemData.m_stack}");
         if (go.GetComponent<Ship>() is Ship ship) sb.Append($" sail {F(ship.m_sailForceFactor)} rowing {F(ship.m_backwardForce)} speed {F(ship.m_speed)}");
-        if (go.GetComponent<TerrainComp>() is TerrainComp terrain) sb.Append($" changed corners {terrain.ChangedCorners()} saves {terrain.m_saves}");
+        if (go.GetComponent<TerrainComp>() is TerrainComp terrain) sb.Append($" changed corners {terrain.ChangedCorners()} saves {terrain.m_saves} rebuilds {go.GetComponentInParent<Heightmap>()?.m_pokes} grass placed again {ClutterSystem.instance.m_resets.Count}");
         foreach (var h in go.GetComponents<Hoverable>())
             if (!(h is Character) && !(h is ItemDrop)) sb.Append(" \"" + h.GetHoverText().Replace("\n", " | ") + "\"");
         if (go.transform.childCount > 0)
