@@ -312,7 +312,8 @@ namespace UnityEngine
 
     /// <summary>Copies a GameObject with its children and components, as Instantiate does: fields
     /// are copied, references inside the copied hierarchy point to the copies, and plain serializable
-    /// classes, lists and arrays are copied rather than shared.</summary>
+    /// classes, lists and arrays are copied rather than shared; a read-only collection field keeps the
+    /// copy's own, as a field Unity does not serialize keeps its initial value.</summary>
     internal static class Cloner
     {
         internal static Object Clone(Object original, Transform parent, Vector3? position, Quaternion? rotation)
@@ -385,7 +386,7 @@ namespace UnityEngine
             foreach (var f in Fields(from.GetType()))
             {
                 if (f.DeclaringType == typeof(Component) || f.DeclaringType == typeof(GameObject)) continue;
-                if (f.IsInitOnly && f.FieldType.IsGenericType && typeof(IList).IsAssignableFrom(f.FieldType)) continue;
+                if (f.IsInitOnly && f.FieldType.IsGenericType && typeof(ICollection).IsAssignableFrom(f.FieldType)) continue;
                 f.SetValue(to, CopyValue(f.GetValue(from), map));
             }
         }
