@@ -49,6 +49,12 @@ namespace OdinsEye.Tests
             world["cheated"] = true;
         }
 
+        /// <summary>Places more objects (JSON as in the world file) in the world being edited.</summary>
+        public static void Place(JObject world, params string[] objects)
+        {
+            foreach (var o in objects) ((JArray)world["objects"]).Add(JObject.Parse(o));
+        }
+
         public static string Run(params string[] lines) => string.Concat(lines.Select(Host.Run));
 
         /// <summary>The controls the last frame drew whose text, without tags, is this.</summary>
@@ -62,6 +68,18 @@ namespace OdinsEye.Tests
             Run(string.Format(CultureInfo.InvariantCulture, "click {0} {1}", c.Rect.center.x, c.Rect.center.y));
 
         public static string Click(string text) => Click(Control(text));
+
+        /// <summary>A list the mod reads once a run from a file in BepInEx's config folder, as the
+        /// next run finds it: the file holds these lines (none: there is no file).</summary>
+        public static void Restart(Type holder, string file, params string[] lines)
+        {
+            var path = Path.Combine(Paths.ConfigPath, file);
+            if (lines.Length == 0) File.Delete(path);
+            else File.WriteAllLines(path, lines);
+            HarmonyLib.AccessTools.Field(holder, "_all").SetValue(null, null);
+        }
+
+        public static Vector3 Me => Player.m_localPlayer.transform.position;
 
         /// <summary>Opens the window on a tab.</summary>
         public static void Open(Tab tab)
