@@ -51,6 +51,12 @@ namespace OdinsEye.Tests
             world["cheated"] = true;
         }
 
+        /// <summary>Places more objects (JSON as in the world file) in the world being edited.</summary>
+        public static void Place(JObject world, params string[] objects)
+        {
+            foreach (var o in objects) ((JArray)world["objects"]).Add(JObject.Parse(o));
+        }
+
         public static string Run(params string[] lines) => string.Concat(lines.Select(Host.Run));
 
         /// <summary>The controls the last frame drew whose text, without tags, is this.</summary>
@@ -72,6 +78,18 @@ namespace OdinsEye.Tests
             Click(box);
             Run(Enumerable.Repeat("key Backspace", box.Text.Length).Append("type " + text).ToArray());
         }
+
+        /// <summary>A list the mod reads once a run from a file in BepInEx's config folder, as the
+        /// next run finds it: the file holds these lines (none: there is no file).</summary>
+        public static void Restart(Type holder, string file, params string[] lines)
+        {
+            var path = Path.Combine(Paths.ConfigPath, file);
+            if (lines.Length == 0) File.Delete(path);
+            else File.WriteAllLines(path, lines);
+            HarmonyLib.AccessTools.Field(holder, "_all").SetValue(null, null);
+        }
+
+        public static Vector3 Me => Player.m_localPlayer.transform.position;
 
         /// <summary>Opens the window on a tab.</summary>
         public static void Open(Tab tab)
