@@ -36,11 +36,12 @@ namespace OdinsEye.Example
             File.WriteAllBytes(Path.Combine(Paths.PluginPath, "console.glb"), Glb.Make(1));
         }
 
-        /// <summary>Loads the world, then every plugin in BepInEx/plugins, as the game and its mod loader would.</summary>
+        /// <summary>Loads every plugin in BepInEx/plugins, then the world, as the mod loader and the
+        /// game would: the plugins start with the game, before any world is loaded.</summary>
         public void Start(string worldJson)
         {
-            WorldFile.Load(worldJson);
             Chainloader.Start();
+            WorldFile.Load(worldJson);
             Tick();
         }
 

@@ -112,9 +112,11 @@ namespace Jotunn.Managers
             return clone;
         }
 
-        /// <summary>Holds a prefab and makes it known to the game's ZNetScene, so it can be placed.</summary>
+        /// <summary>Holds a prefab and makes it known to the game's ZNetScene, so it can be placed; a
+        /// name already held keeps its prefab.</summary>
         public void AddPrefab(GameObject prefab)
         {
+            if (m_prefabs.TryGetValue(prefab.name, out var held) && held != null) return;
             m_prefabs[prefab.name] = prefab;
             ZNetScene.instance?.AddPrefab(prefab);
         }
@@ -138,27 +140,35 @@ namespace Jotunn.Managers
 
         public bool AddPiece(CustomPiece customPiece)
         {
-            if (m_pieces.Exists(p => p.PiecePrefab == customPiece.PiecePrefab)) return false;
+            if (m_pieces.Exists(p => p.PiecePrefab.name == customPiece.PiecePrefab.name)) return false;
             m_pieces.Add(customPiece);
             PrefabManager.Instance.AddPrefab(customPiece.PiecePrefab);
             return true;
         }
 
+        /// <summary>The game's items are made anew with each world here, so a held piece's costs are
+        /// pointed at this world's items of the same names.</summary>
         internal void RegisterInPieceTables()
         {
             foreach (var piece in m_pieces)
+            {
+                foreach (var req in piece.Piece != null ? piece.Piece.m_resources : new Piece.Requirement[0])
+                    if ((object)req.m_resItem != null && req.m_resItem == null)
+                        req.m_resItem = ObjectDB.instance.GetItemPrefab(req.m_resItem.m_itemData.m_dropPrefab.name)?.GetComponent<ItemDrop>();
                 if (piece.PieceTable != null && GetPieceTable(piece.PieceTable) != null)
                     RegisterPieceInPieceTable(piece.PiecePrefab, piece.PieceTable, piece.Category);
+            }
         }
 
-        /// <summary>Puts a piece in the named tool's piece table ("Hammer") under a category.</summary>
+        /// <summary>Puts a piece in the named tool's piece table ("Hammer") under a category, unless
+        /// the table has a piece of that name.</summary>
         public void RegisterPieceInPieceTable(GameObject prefab, string pieceTable, string category = null)
         {
             var table = GetPieceTable(pieceTable);
             if (table == null) throw new Exception("Could not find piece table " + pieceTable);
             var piece = prefab.GetComponent<Piece>();
             if (piece != null && category != null) piece.m_category = AddPieceCategory(category);
-            if (!table.m_pieces.Contains(prefab)) table.m_pieces.Add(prefab);
+            if (!table.m_pieces.Exists(p => p != null && p.name == prefab.name)) table.m_pieces.Add(prefab);
             if (piece != null && !table.m_categories.Contains(piece.m_category)) table.m_categories.Add(piece.m_category);
         }
 

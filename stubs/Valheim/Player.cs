@@ -246,7 +246,8 @@ public class Player : Humanoid
 }
 
 /// <summary>Turns the player's keys into movement: W walks forward, with Left Shift it runs, which
-/// uses stamina and is not possible while encumbered or out of stamina.</summary>
+/// uses stamina and is not possible while encumbered or out of stamina. The captured mouse turns the
+/// player's look unless a window is open.</summary>
 public class PlayerController : MonoBehaviour
 {
     Player m_character;
@@ -255,8 +256,14 @@ public class PlayerController : MonoBehaviour
 
     void Update()
     {
-        if (m_character == null || m_character != Player.m_localPlayer || !TakeInput()) return;
-        if (!Input.GetKey(KeyCode.W)) return;
+        if (m_character == null || m_character != Player.m_localPlayer) return;
+        if (Cursor.lockState == CursorLockMode.Locked && !InInventoryEtc())
+        {
+            Vector3 look = m_character.GetLookDir();
+            Vector3 right = Vector3.Cross(Vector3.up, look);
+            m_character.SetLookDir(Quaternion.AngleAxis(Input.GetAxis("Mouse X"), Vector3.up) * (Quaternion.AngleAxis(-Input.GetAxis("Mouse Y"), right) * look));
+        }
+        if (!TakeInput() || !Input.GetKey(KeyCode.W)) return;
         bool run = (Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift)) && !m_character.IsEncumbered() && m_character.GetStamina() > 0f;
         float speed = run ? m_character.m_runSpeed : m_character.m_walkSpeed;
         if (run) m_character.UseStamina(m_character.m_runStaminaDrain * Time.deltaTime);

@@ -78,6 +78,7 @@ public static class WorldFile
         foreach (var i in Items(w, "items"))
         {
             var go = Prefab(prefabRoot, i, new[] { "ItemDrop" }, new Vector3(0.3f, 0.3f, 0.3f));
+            go.GetComponent<ItemDrop>().m_itemData.m_dropPrefab = go;
             db.m_items.Add(go);
             defs.Add((go, i));
         }
