@@ -1,6 +1,6 @@
 // The plugins, started once for all tests as the chainloader starts them, with a free web port
-// set in their config file first; each test loads the sample world afresh (with its own edits) and
-// plays input lines as the example takes them.
+// set in their config file and a piece icon in the plugin folder first; each test loads the sample
+// world afresh (with its own edits) and plays input lines as the example takes them.
 using System.Globalization;
 using System.Net;
 using System.Net.Sockets;
@@ -27,6 +27,7 @@ namespace OdinsEye.Tests
             WebPort = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
             File.WriteAllText(Path.Combine(Paths.ConfigPath, OdinsEyePlugin.PluginGUID + ".cfg"), $"[1 - General]\nWebPort = {WebPort}\n");
+            File.WriteAllBytes(Path.Combine(Paths.PluginPath, "icon.png"), new Texture2D(6, 4).EncodeToPNG());
             Host.Start(WorldJson);
         }
 
