@@ -1,6 +1,6 @@
 // The plugins, started once for all tests as the chainloader starts them, with a free web port
-// set in their config file first; each test loads the sample world afresh (with its own edits) and
-// plays input lines as the example takes them.
+// set in their config file and a piece icon in the plugin folder first; each test loads the sample
+// world afresh (with its own edits) and plays input lines as the example takes them.
 using System.Globalization;
 using System.Net;
 using System.Net.Sockets;
@@ -29,6 +29,7 @@ namespace OdinsEye.Tests
             File.WriteAllText(Path.Combine(Paths.ConfigPath, OdinsEyePlugin.PluginGUID + ".cfg"), $"[1 - General]\nWebPort = {WebPort}\n");
             // Installed beside the mod as another mod would be: it holds a plugin whose id says cheat.
             File.Copy(typeof(Session).Assembly.Location, Path.Combine(Paths.PluginPath, "OdinsEye.Tests.dll"), true);
+            File.WriteAllBytes(Path.Combine(Paths.PluginPath, "icon.png"), new Texture2D(6, 4).EncodeToPNG());
             Host.Start(WorldJson);
         }
 
