@@ -20,6 +20,7 @@ namespace OdinsEye.Tests
             Tall.Show("World: Midgard   you are the host");
             Tall.Click("Save world now");
             Assert.Equal(1, ZNet.instance.m_saves);
+            Tall.Type("Unban", -100f, "");
             Assert.False(Tall.Show("Unban").Enabled);
             Tall.Type("Unban", -100f, "Steam_666");
             Tall.Click("Unban");

@@ -75,8 +75,14 @@ namespace OdinsEye.Tests
         /// <summary>Empties the tab's own search box (the last text field drawn) and types this in it.</summary>
         public static void Search(string text)
         {
-            var box = GUIRecord.LastFrame.Last(c => c.Kind == "textfield");
-            Click(box);
+            Click(GUIRecord.LastFrame.Last(c => c.Kind == "textfield"));
+            Retype(text);
+        }
+
+        /// <summary>Empties the focused text field, which may hold what an earlier test typed, and types this.</summary>
+        public static void Retype(string text)
+        {
+            var box = GUIRecord.LastFrame.First(c => c.Kind == "textfield" && c.Focused);
             Run(Enumerable.Repeat("key Backspace", box.Text.Length).Append("type " + text).ToArray());
         }
 

@@ -230,7 +230,7 @@ namespace OdinsEye.Tests
             Assert.EndsWith($"<color={Red}>'killtame' is not valid in the current context.</color>", Footer.Text);
             Session.Click("Admin");
             Session.Click(GUIRecord.LastFrame.Where(c => c.Kind == "textfield").ElementAt(1));
-            Session.Run("type <color=red>Loki</color>");
+            Session.Retype("<color=red>Loki</color>");
             Session.Click("Unban");
             MouseTo(GUIRecord.Find("Odin's Eye").Rect.center);
             Assert.EndsWith($"<color={Muted}>Not banned: Loki</color>", Footer.Text);

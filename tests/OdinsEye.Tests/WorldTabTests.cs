@@ -37,11 +37,12 @@ namespace OdinsEye.Tests
             Session.Run(F("click {0} {1}", s.Rect.x + f * s.Rect.width, s.Rect.center.y));
         }
 
-        /// <summary>Clicks a text field (through its hint or the control beside it) and types.</summary>
+        /// <summary>Clicks a text field (through its hint or the control beside it), empties it and types.</summary>
         public static void Type(string nearKey, float dx, string text)
         {
             var near = Show(nearKey);
-            Session.Run(F("click {0} {1}", near.Rect.center.x + dx, near.Rect.center.y), "type " + text);
+            Session.Run(F("click {0} {1}", near.Rect.center.x + dx, near.Rect.center.y));
+            Session.Retype(text);
         }
 
         public static string Status() => Session.Run("status");
