@@ -3,6 +3,7 @@
 // No physics engine: a push moves a character by force over mass, a chase moves it towards its
 // target at its speed.
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -154,17 +155,14 @@ public class Humanoid : Character
     protected Inventory m_inventory = new Inventory("Inventory", 8, 4);
     public Inventory GetInventory() => m_inventory;
 
-    /// <summary>The first weapon or tool carried, which the stand-in treats as the one in hand.</summary>
+    /// <summary>The first weapon carried, or else the first tool, which the stand-in treats as the one in hand.</summary>
     public ItemDrop.ItemData GetCurrentWeapon()
     {
-        foreach (var item in m_inventory.GetAllItems())
-        {
-            var t = item.m_shared.m_itemType;
-            if (t == ItemDrop.ItemData.ItemType.OneHandedWeapon || t == ItemDrop.ItemData.ItemType.TwoHandedWeapon
-                || t == ItemDrop.ItemData.ItemType.TwoHandedWeaponLeft || t == ItemDrop.ItemData.ItemType.Bow || t == ItemDrop.ItemData.ItemType.Tool)
-                return item;
-        }
-        return null;
+        var items = m_inventory.GetAllItems();
+        return items.FirstOrDefault(i => i.m_shared.m_itemType == ItemDrop.ItemData.ItemType.OneHandedWeapon
+                || i.m_shared.m_itemType == ItemDrop.ItemData.ItemType.TwoHandedWeapon || i.m_shared.m_itemType == ItemDrop.ItemData.ItemType.TwoHandedWeaponLeft
+                || i.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Bow)
+            ?? items.FirstOrDefault(i => i.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Tool);
     }
 }
 

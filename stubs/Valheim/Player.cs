@@ -46,7 +46,6 @@ public class Player : Humanoid
     protected override void Awake()
     {
         base.Awake();
-        m_name = "Human";
         m_health = 100f;
         m_faction = Faction.Players;
         m_skills = GetComponent<Skills>();

@@ -199,7 +199,7 @@ public static class WorldFile
             return new Color((float)a[0], (float)a[1], (float)a[2], a.Count > 3 ? (float)a[3] : 1f);
         }
         if (type == typeof(Vector3)) return Vec(t);
-        if (type == typeof(Sprite)) return Placeholder(t.Type == JTokenType.String ? (string)t : owner);
+        if (type == typeof(Sprite)) return t.Type == JTokenType.Boolean && !(bool)t ? null : Placeholder(t.Type == JTokenType.String ? (string)t : owner);
         if (type == typeof(GameObject)) return Find((string)t);
         if (type == typeof(Transform[]) && t.Type == JTokenType.Integer)
             return Enumerable.Range(0, (int)t).Select(i =>
@@ -270,7 +270,7 @@ public static class WorldFile
             if (!Localization.instance.m_translations.ContainsKey("skill_" + type.ToString().ToLower()) && Enum.IsDefined(typeof(Skills.SkillType), type))
                 Localization.instance.AddWord("skill_" + type.ToString().ToLower(), type.ToString());
         }
-        player.m_playerName = (string)p["name"] ?? "Viking";
+        player.m_playerName = player.m_name = (string)p["name"] ?? "Viking";
         go.transform.position = player.m_spawnPoint = Vec(p["pos"]);
         Player.m_localPlayer = player;
         go.SetActive(true);

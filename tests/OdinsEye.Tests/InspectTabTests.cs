@@ -41,7 +41,7 @@ namespace OdinsEye.Tests
         public void InspectTellsBuilderOwnerTargetBiomeOrNothing()
         {
             Load(Session.Cheats);
-            Assert.Equal("Mind: alerted, after Human", Look("8 0.8 14").Last(l => l.StartsWith("Mind")));
+            Assert.Equal("Mind: alerted, after Ragnar", Look("8 0.8 14").Last(l => l.StartsWith("Mind")));
             Assert.Equal(new[] { "Built by: you", "Health: 40%" }, Look("4 0.5 4").Skip(5).Take(2));
             var wall = Look("-4 0.5 4");
             Assert.Contains("owned by another player or the server", wall[4]);

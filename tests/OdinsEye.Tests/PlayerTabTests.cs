@@ -148,13 +148,13 @@ namespace OdinsEye.Tests
         public void NoWearRepairsGearWornByAHit()
         {
             Session.Load(Session.Cheats);
-            var hammer = Me.GetInventory().GetAllItems()[0];
+            var sword = Me.GetInventory().GetAllItems()[1];
             Switch("No wear");
-            Assert.Equal(200f, Me.GetInventory().GetAllItems()[1].m_durability);
+            Assert.Equal(200f, sword.m_durability);
             Session.Run("hit Greyling");
-            Assert.Equal(99f, hammer.m_durability);
+            Assert.Equal(199f, sword.m_durability);
             Session.Run("wait 0.6");
-            Assert.Equal(100f, hammer.m_durability);
+            Assert.Equal(200f, sword.m_durability);
         }
 
         [Fact]
