@@ -60,7 +60,7 @@ namespace OdinsEye.Tests
             Session.Run("place DFG_OdinsEyeCam 0 0 3", "place DFG_OdinsEyeOrb 2 0 2");
             Assert.Single(OdinsEyeCamera.AllCameras);
             Assert.Equal("Odin's Eye Console", Orb.GetComponent<Piece>().m_name);
-            Assert.Equal("Hammer1 SwordBronze1 Wood40 FineWood2 BronzeNails8 SurtlingCore1 Stone6 Copper2 Crystal2 TrophyBoar2 TrophyDeer1", Inventory);
+            Assert.Equal("Hammer1 SwordBronze1 Wood40 FineWood10 BronzeNails8 SurtlingCore1 Stone6 Copper2 Crystal2 TrophyBoar2 TrophyDeer1", Inventory);
         }
 
         [Fact]
