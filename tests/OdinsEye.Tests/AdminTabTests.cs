@@ -7,8 +7,7 @@ namespace OdinsEye.Tests
     {
         static void Open(Action<JObject> edit = null)
         {
-            Session.Load(w => { Session.Cheats(w); edit?.Invoke(w); });
-            Session.Open(Tab.Admin);
+            Session.OpenWithCheats(Tab.Admin, edit);
         }
 
         static void Add(JObject w, string json) => ((JArray)w["objects"]).Add(JObject.Parse(json));

@@ -12,8 +12,7 @@ namespace OdinsEye.Tests
 
         static void Open(Action<JObject> edit = null)
         {
-            Session.Load(w => { Session.Cheats(w); edit?.Invoke(w); });
-            Session.Open(Tab.Buffs);
+            Session.OpenWithCheats(Tab.Buffs, edit);
             Session.Search("");
         }
 

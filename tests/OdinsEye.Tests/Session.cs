@@ -98,6 +98,13 @@ namespace OdinsEye.Tests
 
         public static Vector3 Me => Player.m_localPlayer.transform.position;
 
+        /// <summary>The sample world with cheats on and this edit, the window open on a tab.</summary>
+        public static void OpenWithCheats(Tab tab, Action<JObject> edit = null)
+        {
+            Load(w => { Cheats(w); edit?.Invoke(w); });
+            Open(tab);
+        }
+
         /// <summary>Opens the window on a tab.</summary>
         public static void Open(Tab tab)
         {

@@ -14,8 +14,7 @@ namespace OdinsEye.Tests
 
         static void Open(Action<JObject> edit = null)
         {
-            Session.Load(w => { Session.Cheats(w); edit?.Invoke(w); });
-            Session.Open(Tab.Spawn);
+            Session.OpenWithCheats(Tab.Spawn, edit);
             Category("All");
             Session.Search("");
         }

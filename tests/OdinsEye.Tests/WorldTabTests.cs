@@ -54,8 +54,7 @@ namespace OdinsEye.Tests
     {
         static void Open(Action<JObject> edit = null)
         {
-            Session.Load(w => { Session.Cheats(w); edit?.Invoke(w); });
-            Session.Open(Tab.World);
+            Session.OpenWithCheats(Tab.World, edit);
         }
 
         [Fact]
