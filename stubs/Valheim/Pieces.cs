@@ -261,13 +261,11 @@ public class CookingStation : MonoBehaviour
             var conv = GetItemConversion(item);
             if (status == Status.NotDone && conv != null && time > conv.m_cookTime)
                 SetSlot(i, Utils.GetPrefabName(conv.m_to.gameObject), time, Status.Done, fuel);
-            else if (status == Status.Done && m_overCookedItem != null && time > CookTimeOf(item) * 2f)
+            else if (status == Status.Done && m_overCookedItem != null && time > (conv?.m_cookTime ?? 10f) * 2f)
                 SetSlot(i, Utils.GetPrefabName(m_overCookedItem.gameObject), time, Status.Burnt, fuel);
             else SetSlot(i, item, time, status, fuel);
         }
     }
-
-    float CookTimeOf(string cooked) => m_conversion.FirstOrDefault(c => c.m_to != null && Utils.GetPrefabName(c.m_to.gameObject) == cooked)?.m_cookTime ?? 10f;
 
     /// <summary>Puts raw food on a free slot, as placing it does.</summary>
     public bool AddFood(string item)
@@ -306,8 +304,10 @@ public class CookingStation : MonoBehaviour
         zdo.Set("slotfuel" + slot, hasFuel);
     }
 
+    /// <summary>The conversion that cooks this food, found by its raw or its cooked item.</summary>
     ItemConversion GetItemConversion(string itemName) =>
-        m_conversion.FirstOrDefault(c => c.m_from != null && Utils.GetPrefabName(c.m_from.gameObject) == itemName);
+        m_conversion.FirstOrDefault(c => c.m_from != null && Utils.GetPrefabName(c.m_from.gameObject) == itemName
+            || c.m_to != null && Utils.GetPrefabName(c.m_to.gameObject) == itemName);
 }
 
 public class Beehive : MonoBehaviour

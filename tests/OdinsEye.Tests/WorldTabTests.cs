@@ -149,12 +149,13 @@ namespace OdinsEye.Tests
         }
 
         [Fact]
-        public void BurnFoodBurnsRawFoodAndOwnCheatsWaitForCheats()
+        public void BurnFoodBurnsCookedFoodAndOwnCheatsWaitForCheats()
         {
             Session.Load();
             Session.Open(Tab.World);
             Assert.False(Tall.Show("Burn food").Enabled);
             Open();
+            Tall.Click("Cook food");
             Tall.Click("Burn food");
             Assert.Contains("slots: Coal Burnt", Tall.Status());
         }
