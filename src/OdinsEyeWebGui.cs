@@ -384,7 +384,7 @@ namespace OdinsEye
                         foreach (var c in threats)
                         {
                             // Only creature names are sent. Null entries are dropped.
-                            if (c != null) threatNames.Add(c.m_name);
+                            if (c != null) threatNames.Add(Localization.instance.Localize(c.m_name));
                         }
                     }
                 }

@@ -236,7 +236,7 @@ namespace OdinsEye
                 
                 // A single threat is named. Several threats show only a count, so the banner stays
                 // within its 420 px width.
-                string alertName = threats.Count == 1 ? threats[0].m_name : $"{threats.Count} HOSTILES";
+                string alertName = threats.Count == 1 ? Localization.instance.Localize(threats[0].m_name) : $"{threats.Count} HOSTILES";
                 GUI.Label(alertRect, "⚠ WARNING: " + alertName.ToUpper() + " DETECTED IN SECTOR", s_alertStyle);
             }
         }

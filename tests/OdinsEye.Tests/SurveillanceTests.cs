@@ -212,7 +212,7 @@ namespace OdinsEye.Tests
             Assert.Equal(Cam().GetCameraEyeRotation(), GameCamera.instance.transform.rotation);
             Assert.Contains("<b>CAM [1/1] CAM 1 (EMPTY MOUNT)</b>   |   TROPHY: None   |   VALHEIM TIME: 16:48", Screen);
             Assert.Contains("PAN: +22.0°   TILT: +11.0°   ZOOM: 1.0x (FOV 58°)", Screen);
-            Assert.Contains("GREYLING DETECTED IN SECTOR", Screen);
+            Assert.Contains("⚠ WARNING: GREYLING DETECTED IN SECTOR", Screen);
             Session.Run("key Escape");
             Assert.False(ScryingSession.IsActive);
             Assert.Equal(65f, Camera.main.fieldOfView);

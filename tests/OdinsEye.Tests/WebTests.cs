@@ -108,7 +108,7 @@ namespace OdinsEye.Tests
             Assert.True(JToken.DeepEquals(JArray.Parse(
                 "[{id:0,name:'Cam 1 (Boar trophy)',trophy:'Boar trophy',yaw:0.0,pitch:0.0,fov:60.0}," +
                 "{id:1,name:'Cam 2 (Empty Mount)',trophy:'None',yaw:0.0,pitch:0.0,fov:60.0}]"), s["cameras"]), s.ToString());
-            Assert.Equal(new[] { "$enemy_boar" }, s["threats"].Values<string>());
+            Assert.Equal(new[] { "Boar" }, s["threats"].Values<string>());
             Assert.Matches(@"^\d\d:\d\d:\d\d$", (string)s["serverTime"]);
             Pick(0);
             Assert.Empty(Status()["threats"]);
@@ -121,7 +121,7 @@ namespace OdinsEye.Tests
             TwoCameras("[{prefab:'Boar',pos:[16,0,28]}, {prefab:'Boar',pos:[-2,0,-10]}, {prefab:'Boar',pos:[13,0,-4],set:{m_dead:true}}," +
                 "{prefab:'Boar',pos:[16,0,-2]}, {prefab:'wood_wall',pos:[13,0,-7]}]");
             Pick(1);
-            Assert.Equal(new[] { "$enemy_boar" }, Status()["threats"].Values<string>());
+            Assert.Equal(new[] { "Boar" }, Status()["threats"].Values<string>());
         }
 
         [Fact]
