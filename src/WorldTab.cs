@@ -282,7 +282,15 @@ namespace OdinsEye {
           // suggestions is drawn.
           if (bx + bw > x + w) break;
           // A trailing space is added so a value can be typed straight after the key.
-          if (GUI.Button(new Rect(bx, y, bw, 22f), new GUIContent(key, "~Fill in " + key))) _keyText = key + " ";
+          if (GUI.Button(new Rect(bx, y, bw, 22f), new GUIContent(key, "~Fill in " + key))) {
+            _keyText = key + " ";
+            // The field keeps the focus, so its caret is moved past the space.
+            if (GUI.GetNameOfFocusedControl() == KeyControl) {
+              TextEditor edit = (TextEditor)GUIUtility.GetStateObject(typeof(TextEditor), GUIUtility.keyboardControl);
+              edit.text = _keyText;
+              edit.MoveTextEnd();
+            }
+          }
           bx += bw + 4f;
         }
         y += 26f;

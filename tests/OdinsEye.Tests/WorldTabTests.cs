@@ -192,7 +192,7 @@ namespace OdinsEye.Tests
             Assert.All(row, c => Assert.Equal(row[0].Rect.y, c.Rect.y));
             Session.Run("type ne");
             Tall.Click("EnemyDamage");
-            Session.Run("key End", "type 200");
+            Session.Run("type 200");
             Tall.Click("Set");
             Assert.Contains("enemydamage 200", Tall.Keys());
             Tall.Click("removekey enemydamage");
