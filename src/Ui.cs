@@ -25,16 +25,16 @@ namespace OdinsEye
         /// </summary>
         internal const string Cheat = Widgets.OwnCheat;
 
-        static readonly Color WindowColor = new Color(0.16f, 0.14f, 0.11f, 0.97f);
-        static readonly Color InsetColor = new Color(0.09f, 0.08f, 0.06f, 0.9f);
-        static readonly Color ButtonColor = new Color(0.29f, 0.25f, 0.19f);
-        static readonly Color TextColor = new Color(0.91f, 0.87f, 0.8f);
+        private static readonly Color WindowColor = new Color(0.16f, 0.14f, 0.11f, 0.97f);
+        private static readonly Color InsetColor = new Color(0.09f, 0.08f, 0.06f, 0.9f);
+        private static readonly Color ButtonColor = new Color(0.29f, 0.25f, 0.19f);
+        private static readonly Color TextColor = new Color(0.91f, 0.87f, 0.8f);
 
-        static bool _prepared;
-        static Texture2D _window, _inset, _button, _buttonHover, _buttonDown, _toggle, _toggleOn, _field, _white;
-        static RectOffset _windowBorder, _insetBorder, _buttonBorder, _fieldBorder;
-        static GUISkin _skin;
-        static GUIStyle _title, _text, _small, _smallRight, _smallCenter, _textCenter, _panel, _insetStyle;
+        private static bool _prepared;
+        private static Texture2D _window, _inset, _button, _buttonHover, _buttonDown, _toggle, _toggleOn, _field, _white;
+        private static RectOffset _windowBorder, _insetBorder, _buttonBorder, _fieldBorder;
+        private static GUISkin _skin;
+        private static GUIStyle _title, _text, _small, _smallRight, _smallCenter, _textCenter;
 
         /// <summary>
         /// Builds the textures once. Each is a copy of a game sprite with its nine-slice border,
@@ -52,11 +52,11 @@ namespace OdinsEye
             _field = Art("text_field", InsetColor, out _fieldBorder);
             _toggle = Art("checkbox", InsetColor, out _);
             // The ticked box is the box with its marker drawn over it.
-            _toggleOn = GameArt.Composite(GameArt.Copy("checkbox", out _), GameArt.Copy("checkbox_marker", out _)) ?? Plain(GoldColor);
+            _toggleOn = GameArt.Composite(_toggle, GameArt.Copy("checkbox_marker", out _)) ?? Plain(GoldColor);
             _white = Plain(Color.white);
         }
 
-        static Texture2D Art(string sprite, Color fallback, out RectOffset border)
+        private static Texture2D Art(string sprite, Color fallback, out RectOffset border)
         {
             var copy = GameArt.Copy(sprite, out border);
             if (copy != null) return copy;
@@ -64,7 +64,7 @@ namespace OdinsEye
             return Plain(fallback);
         }
 
-        static Texture2D Plain(Color color)
+        private static Texture2D Plain(Color color)
         {
             var texture = new Texture2D(1, 1, TextureFormat.RGBA32, false) { hideFlags = HideFlags.HideAndDontSave };
             texture.SetPixel(0, 0, color);
@@ -72,7 +72,7 @@ namespace OdinsEye
             return texture;
         }
 
-        static GUIStyle Styled(GUIStyle from, Texture2D normal, Texture2D hover, Texture2D down, RectOffset border)
+        private static GUIStyle Styled(GUIStyle from, Texture2D normal, Texture2D hover, Texture2D down, RectOffset border)
         {
             var style = new GUIStyle(from) { border = border, richText = true };
             style.normal.background = normal;
@@ -91,7 +91,6 @@ namespace OdinsEye
             get
             {
                 if (_skin != null) return _skin;
-                PrepareArt();
                 var skin = ScriptableObject.CreateInstance<GUISkin>();
                 var builtIn = GUI.skin;
                 skin.label = new GUIStyle(builtIn.label) { richText = true, fontSize = 14 };
@@ -118,7 +117,7 @@ namespace OdinsEye
             }
         }
 
-        static GUIStyle Label(int size, TextAnchor anchor, FontStyle font = FontStyle.Normal)
+        private static GUIStyle Label(int size, TextAnchor anchor, FontStyle font = FontStyle.Normal)
         {
             var style = new GUIStyle(Skin.label) { fontSize = size, alignment = anchor, fontStyle = font, richText = true, wordWrap = false };
             style.normal.textColor = TextColor;
@@ -141,7 +140,7 @@ namespace OdinsEye
         {
             Matrix4x4 old = GUI.matrix;
             float game = Mathf.Min(Screen.width / 1920f, Screen.height / 1080f) * PlayerPrefs.GetFloat("GuiScale", 1f);
-            float scale = Mathf.Max(0.1f, game * Plugin.UiScale.Value);
+            float scale = game * Plugin.UiScale.Value;
             GUI.matrix = Matrix4x4.Scale(new Vector3(scale, scale, 1f));
             w = Screen.width / scale;
             h = Screen.height / scale;
@@ -152,18 +151,15 @@ namespace OdinsEye
 
         internal static void Window(Rect r) => GUI.Box(r, GUIContent.none, Skin.window);
 
-        internal static void Panel(Rect r) =>
-            GUI.Box(r, GUIContent.none, _panel ?? (_panel = Styled(Skin.window, _window, null, null, _windowBorder)));
+        internal static void Panel(Rect r) => GUI.Box(r, GUIContent.none, Skin.window);
 
-        internal static void Inset(Rect r) =>
-            GUI.Box(r, GUIContent.none, _insetStyle ?? (_insetStyle = Styled(Skin.box, _inset, null, null, _insetBorder)));
+        internal static void Inset(Rect r) => GUI.Box(r, GUIContent.none, Skin.box);
 
         /// <summary>
         /// A thin bar in a colour.
         /// </summary>
         internal static void Accent(Rect r, Color color)
         {
-            PrepareArt();
             Color old = GUI.color;
             GUI.color = color;
             GUI.DrawTexture(r, _white);
@@ -176,7 +172,7 @@ namespace OdinsEye
         /// </summary>
         internal static void Icon(Rect r, Sprite sprite)
         {
-            if (sprite == null || !GameArt.UvRect(sprite, out Rect uv)) return;
+            if (!GameArt.UvRect(sprite, out Rect uv)) return;
             GUI.DrawTextureWithTexCoords(r, sprite.texture, uv);
         }
 
@@ -195,7 +191,7 @@ namespace OdinsEye
         internal static string KeyName(KeyboardShortcut key) =>
             key.MainKey == KeyCode.None ? "Not set" : string.Join(" + ", key.Modifiers.Select(KeyName).Concat(new[] { KeyName(key.MainKey) }).ToArray());
 
-        static string KeyName(KeyCode key)
+        private static string KeyName(KeyCode key)
         {
             string name = key.ToString();
             if (name.StartsWith("Alpha")) return name.Substring(5);
@@ -210,6 +206,6 @@ namespace OdinsEye
         /// The text without its rich-text tags, as the game's own text may carry them.
         /// </summary>
         internal static string StripColor(string text) =>
-            text == null ? "" : Regex.Replace(text, @"</?(color|b|i|size|material)(=[^>]*)?>", "");
+            Regex.Replace(text, @"</?(color|b|i|size|material)(=[^>]*)?>", "");
     }
 }
