@@ -5,17 +5,10 @@ namespace OdinsEye.Tests
 {
     public class AdminTabTests
     {
-        static void Open(Action<JObject> edit = null)
-        {
-            Session.OpenWithCheats(Tab.Admin, edit);
-        }
-
-        static void Add(JObject w, string json) => ((JArray)w["objects"]).Add(JObject.Parse(json));
-
         [Fact]
         public void ServerSavesUnbansKicksAndBansAfterAskingAndSetsTheDifficulty()
         {
-            Open();
+            Session.OpenWithCheats(Tab.Admin);
             Tall.Show("World: Midgard   you are the host");
             Tall.Click("Save world now");
             Assert.Equal(1, ZNet.instance.m_saves);
@@ -40,21 +33,9 @@ namespace OdinsEye.Tests
         }
 
         [Fact]
-        public void AdminOnlyButtonsAreGreyedForAClientThatIsNotAdmin()
-        {
-            Open(w => w["server"] = false);
-            Tall.Show("World: Midgard   you are not an admin");
-            Assert.False(Tall.Show("Save world now").Enabled);
-            Assert.False(Tall.Show("ban Steam_76561").Enabled);
-            Open(w => { w["server"] = false; w["admin"] = true; });
-            Tall.Show("World: Midgard   you are an admin");
-            Assert.True(Tall.Show("Save world now").Enabled);
-        }
-
-        [Fact]
         public void WorldRulesSwitchAndTheMapIsRevealedOrForgottenAfterAsking()
         {
-            Open();
+            Session.OpenWithCheats(Tab.Admin);
             Tall.Click("Portals off");
             Tall.Click("Map off");
             Assert.True(ZoneSystem.instance.GetGlobalKey(GlobalKeys.NoPortals) && ZoneSystem.instance.GetGlobalKey(GlobalKeys.NoMap));
@@ -73,7 +54,7 @@ namespace OdinsEye.Tests
         [Fact]
         public void DeleteAsksWithWhatItDeletesWithinTheRadiusAndNameFilter()
         {
-            Open();
+            Session.OpenWithCheats(Tab.Admin);
             Tall.Slide("Radius*", 0.1837f);
             Tall.Click("Delete");
             Tall.Show("Delete EVERYTHING within 10 m? There's no undo.");
@@ -90,7 +71,7 @@ namespace OdinsEye.Tests
         [Fact]
         public void FiresGetFuelOrGoOutSmokeClearsAndYourGearIsRepaired()
         {
-            Open();
+            Session.OpenWithCheats(Tab.Admin);
             Tall.Slide("Set all", 0.5f);
             Tall.Click("setfuel 5");
             Assert.Contains("fire_pit at 0 0 6 (6 m) owner me: creator 0 fuel 5", Tall.Status());
@@ -105,11 +86,11 @@ namespace OdinsEye.Tests
         [Fact]
         public void BuildingsWithin30mAreRepairedAndClearedOfSnowAndGroundWithinTheRadiusRestored()
         {
-            Open(w =>
+            Session.OpenWithCheats(Tab.Admin, w =>
             {
                 ((JArray)w["objects"].Last["call"]["RaiseCorner"]).Add(new JArray(52, 32, 1.0));
-                Add(w, "{ \"prefab\": \"piece_workbench\", \"pos\": [40, 0, 0], \"zdo\": { \"health\": 400.0 } }");
-                Add(w, "{ \"prefab\": \"wood_wall\", \"pos\": [-40, 0, 0], \"set\": { \"m_snowBuildup\": 0.6 } }");
+                Session.Place(w, "{ \"prefab\": \"piece_workbench\", \"pos\": [40, 0, 0], \"zdo\": { \"health\": 400.0 } }");
+                Session.Place(w, "{ \"prefab\": \"wood_wall\", \"pos\": [-40, 0, 0], \"set\": { \"m_snowBuildup\": 0.6 } }");
             });
             Tall.Click("Buildings within 30 m");
             Assert.Equal("repaired 1 pieces", Commands.LastOutput);

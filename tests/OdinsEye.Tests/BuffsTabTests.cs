@@ -10,12 +10,6 @@ namespace OdinsEye.Tests
     {
         static Player Me => Player.m_localPlayer;
 
-        static void Open(Action<JObject> edit = null)
-        {
-            Session.OpenWithCheats(Tab.Buffs, edit);
-            Session.Search("");
-        }
-
         static GUIRecord.Control Cell(string name) => GUIRecord.LastFrame.First(c => c.Tooltip == "~" + name);
 
         /// <summary>Whether the cell has a mark under it: green for an effect on the player.</summary>
@@ -28,7 +22,7 @@ namespace OdinsEye.Tests
         [Fact]
         public void TheGridMarksEffectsOnThePlayerAndAPickedOneShowsItsDetailToAddOrClear()
         {
-            Open();
+            Session.OpenWithCheatsUnfiltered(Tab.Buffs);
             Assert.True(Marked("Rested"));
             Assert.False(Marked("Wet"));
             Session.Click(Cell("Wet"));
@@ -44,7 +38,7 @@ namespace OdinsEye.Tests
         [Fact]
         public void SearchFindsByNameOrInternalNameAndTheGridLeavesOutPowersIconlessAndSpacedNames()
         {
-            Open(w =>
+            Session.OpenWithCheatsUnfiltered(Tab.Buffs, w =>
             {
                 w["translations"]["se_frost"] = "Frost resistance";
                 foreach (var e in new[] { "Potion_frost:$se_frost", "Nameless:", "Hidden:Hidden", "Two words:Two" })
@@ -68,7 +62,7 @@ namespace OdinsEye.Tests
         [Fact]
         public void GuardianPowersShowTheStateAndPickingOneSetsIt()
         {
-            Open();
+            Session.OpenWithCheatsUnfiltered(Tab.Buffs);
             Session.Control("Guardian power (cooldown 5 min)");
             Session.Click(GUIRecord.LastFrame.First(c => c.Tooltip == "setpower GP_TheElder"));
             Assert.Equal("GP_TheElder", Me.GetGuardianPowerName());
@@ -78,16 +72,16 @@ namespace OdinsEye.Tests
         [Fact]
         public void NoPowerReadsNoneAndAWorldWithoutPowersHasNoPowerSection()
         {
-            Open(w => w["player"]["power"] = "");
+            Session.OpenWithCheatsUnfiltered(Tab.Buffs, w => w["player"]["power"] = "");
             Session.Control("Guardian power (none)");
-            Open(w => ((JArray)w["statusEffects"]).Where(e => ((string)e["name"]).StartsWith("GP_")).ToList().ForEach(e => e.Remove()));
+            Session.OpenWithCheatsUnfiltered(Tab.Buffs, w => ((JArray)w["statusEffects"]).Where(e => ((string)e["name"]).StartsWith("GP_")).ToList().ForEach(e => e.Remove()));
             Assert.DoesNotContain(GUIRecord.LastFrame, c => c.PlainText.StartsWith("Guardian power"));
         }
 
         [Fact]
         public void FoodShowsMinutesLeftAndEmptyStomachPukes()
         {
-            Open();
+            Session.OpenWithCheatsUnfiltered(Tab.Buffs);
             Session.Control("15m");
             Session.Click("Empty stomach");
             Assert.Empty(Me.GetFoods());

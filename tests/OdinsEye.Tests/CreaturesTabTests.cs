@@ -39,6 +39,7 @@ namespace OdinsEye.Tests
             Click("Make neutral creatures angry");
             Assert.True(One("Deer").GetComponent<BaseAI>().IsAggravated());
             Click("Kill tamed creatures");
+            Control("> killtame");
             Assert.Single(All("Boar"));
             Click("Yes, do it");
             Assert.Empty(All("Boar").Concat(All("Boar_piggy")));

@@ -275,6 +275,7 @@ namespace OdinsEye.Tests
                 Assert.Contains("Odin's Eye: nowhere to go back to", Session.Run("key B"));
                 Session.Run("console goto 100 100", "wait 2.1", "console goto 105 100", "key B");
                 Assert.Equal(105f, Me.transform.position.x); // too soon after a teleport: refused, kept
+                Assert.Equal("can't teleport again just yet", Commands.LastOutput);
                 Session.Run("wait 2.1", "key B");
                 Assert.Equal(Vector3.zero, Me.transform.position);
                 Assert.Contains("nowhere to go back to", Session.Run("wait 2.1", "key B"));

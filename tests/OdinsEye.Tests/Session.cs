@@ -72,6 +72,13 @@ namespace OdinsEye.Tests
 
         public static string Click(string text) => Click(Control(text));
 
+        /// <summary>Moves the mouse onto the control with this text.</summary>
+        public static string Hover(string text)
+        {
+            var p = Control(text).Rect.center;
+            return Run(string.Format(CultureInfo.InvariantCulture, "mouse {0} {1}", p.x - UnityEngine.Input.pointer.x, p.y - UnityEngine.Input.pointer.y));
+        }
+
         /// <summary>Empties the tab's own search box (the last text field drawn) and types this in it.</summary>
         public static void Search(string text)
         {
@@ -103,6 +110,15 @@ namespace OdinsEye.Tests
         {
             Load(w => { Cheats(w); edit?.Invoke(w); });
             Open(tab);
+        }
+
+        /// <summary>The same, the tab listing all it has: on its "All" choice if it has one, with its
+        /// own search box emptied.</summary>
+        public static void OpenWithCheatsUnfiltered(Tab tab, Action<JObject> edit = null)
+        {
+            OpenWithCheats(tab, edit);
+            if (Controls("All").Count > 0) Click(Controls("All").Last());
+            Search("");
         }
 
         /// <summary>Opens the window on a tab.</summary>

@@ -12,13 +12,6 @@ namespace OdinsEye.Tests
     {
         static Player Me => Player.m_localPlayer;
 
-        static void Open(Action<JObject> edit = null)
-        {
-            Session.OpenWithCheats(Tab.Spawn, edit);
-            Category("All");
-            Session.Search("");
-        }
-
         static void Category(string name) => Session.Click(Session.Controls(name).Last());
 
         /// <summary>The grid's entries: an item by its icon's prefab name, a creature by its name.</summary>
@@ -41,7 +34,7 @@ namespace OdinsEye.Tests
         [Fact]
         public void CategoriesAndSearchNarrowTheGridAllLeavesCreaturesOutAndPickingShowsTheDetail()
         {
-            Open();
+            Session.OpenWithCheatsUnfiltered(Tab.Spawn);
             Assert.Equal(16, Shown().Count);
             Assert.DoesNotContain("Boar", Shown());
             Category("Weapons");
@@ -59,7 +52,7 @@ namespace OdinsEye.Tests
         [Fact]
         public void SpawnRunsTheCommandWithQualityIntoTheInventoryAndCreaturesWithStars()
         {
-            Open();
+            Session.OpenWithCheatsUnfiltered(Tab.Spawn);
             Pick("SwordBronze");
             Session.Click("3");
             Set("Straight into inventory", true);
@@ -78,7 +71,7 @@ namespace OdinsEye.Tests
         [Fact]
         public void AmountGoesUpToOneStackAtMost100AndTo20ForCreatures()
         {
-            Open(w => ((JArray)w["items"]).Add(JObject.Parse("{\"prefab\": \"ArrowWood\", \"shared\": {\"m_name\": \"Arrows\", \"m_itemType\": \"Ammo\", \"m_icons\": true, \"m_maxStackSize\": 999}}")));
+            Session.OpenWithCheatsUnfiltered(Tab.Spawn, w => ((JArray)w["items"]).Add(JObject.Parse("{\"prefab\": \"ArrowWood\", \"shared\": {\"m_name\": \"Arrows\", \"m_itemType\": \"Ammo\", \"m_icons\": true, \"m_maxStackSize\": 999}}")));
             Pick("Wood");
             Set("Straight into inventory", true);
             Session.Click("-");
@@ -99,7 +92,7 @@ namespace OdinsEye.Tests
         [Fact]
         public void WithoutStraightIntoInventoryItemsLandInFrontOfThePlayer()
         {
-            Open();
+            Session.OpenWithCheatsUnfiltered(Tab.Spawn);
             Pick("Stone");
             Set("Straight into inventory", false);
             Session.Click("Spawn 1");
@@ -111,7 +104,7 @@ namespace OdinsEye.Tests
         [Fact]
         public void TamedTamesEveryCreatureTheSpawnAddedAndNoneThatWasThere()
         {
-            Open();
+            Session.OpenWithCheatsUnfiltered(Tab.Spawn);
             Category("Creatures");
             Pick("Boar");
             Set("Tamed", true);
@@ -124,7 +117,7 @@ namespace OdinsEye.Tests
         [Fact]
         public void ABossAsksFirstAndCannotBeSpawnedTamed()
         {
-            Open();
+            Session.OpenWithCheatsUnfiltered(Tab.Spawn);
             Category("Creatures");
             Pick("Eikthyr");
             Assert.Empty(Session.Controls("Tamed"));
@@ -137,7 +130,7 @@ namespace OdinsEye.Tests
         [Fact]
         public void FavouritesAreSavedAndListedAndRecentListsSpawnsNewestFirstOnce()
         {
-            Open();
+            Session.OpenWithCheatsUnfiltered(Tab.Spawn);
             Pick("Wood");
             Set("Favourite", false);
             Session.Click("Favourite");
@@ -161,7 +154,7 @@ namespace OdinsEye.Tests
         [Fact]
         public void RecentKeepsTheNewest24()
         {
-            Open(w =>
+            Session.OpenWithCheatsUnfiltered(Tab.Spawn, w =>
             {
                 for (int i = 0; i < 25; i++)
                     ((JArray)w["items"]).Add(JObject.Parse($"{{\"prefab\": \"Junk{i:00}\", \"shared\": {{\"m_name\": \"Junk {i:00}\", \"m_icons\": true}}}}"));
@@ -181,7 +174,7 @@ namespace OdinsEye.Tests
         [Fact]
         public void ItemSetsGiveKeepingYourItemsOrAfterAskingDroppingThem()
         {
-            Open();
+            Session.OpenWithCheatsUnfiltered(Tab.Spawn);
             Category("Item sets");
             Session.Click("Bronze");
             Session.Click("Give, keep my items");

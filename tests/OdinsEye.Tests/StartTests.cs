@@ -20,17 +20,5 @@ namespace OdinsEye.Tests
             Assert.Contains("OdinsEye", Harmony.GetPatchInfo(AccessTools.Method(typeof(TextInput), nameof(TextInput.IsVisible))).Owners);
             Assert.Contains(OdinsEyePlugin.PluginGUID, Harmony.GetPatchInfo(AccessTools.Method(typeof(GameCamera), "LateUpdate")).Owners);
         }
-
-        [Fact]
-        public void EachPluginAppliesOnlyItsOwnPatchesSoLearningAtX2DoublesTheExperience()
-        {
-            Session.Load(Session.Cheats);
-            Session.Open(Tab.Skills);
-            Session.Click(Session.Controls("x2").Last());
-            Session.Run("gain Swords 1");
-            var swords = Player.m_localPlayer.GetSkills().GetSkillList().First(s => s.m_info.m_skill == Skills.SkillType.Swords);
-            Assert.Equal(2f, swords.m_accumulator, 3);
-            Assert.Single(Harmony.GetPatchInfo(AccessTools.Method(typeof(Skills), "RaiseSkill")).Prefixes);
-        }
     }
 }

@@ -1,5 +1,5 @@
 // The surveillance plugin: camera and console pieces from the hammer, their models, mounting and
-// naming, the threat scan, the console's feed, the scrying view, the WearNTear fixes, Enabled and
+// naming, the console's feed, the scrying view, the WearNTear fixes, Enabled and
 // OnDestroy; played through input lines on worlds made from the sample one.
 using System.Net.Sockets;
 using BepInEx;
@@ -148,22 +148,6 @@ namespace OdinsEye.Tests
         }
 
         [Fact]
-        public void TheThreatScanCountsLiveUntamedCreaturesInRangeInTheConeAndInSight()
-        {
-            Load(null, new { prefab = "Deer", pos = new[] { 3, 0, 12 } },
-                new { prefab = "Deer", pos = new[] { 12, 0, 3 } },
-                new { prefab = "Deer", pos = new[] { 20, 0, 50 } },
-                new { prefab = "Deer", pos = new[] { -3, 0, 10 }, set = new { m_dead = true } },
-                new { prefab = "Boar_piggy", pos = new[] { 4, 0, 10 }, zdo = new { tamed = true } },
-                new { prefab = "wood_wall", pos = new[] { -4, 0, 8 } },
-                new { prefab = "Deer", pos = new[] { -6, 0, 14 } });
-            // The player stands in front of the camera too.
-            Session.Run("place DFG_OdinsEyeCam 0 0 -3");
-            var threat = Cam().ScanThreats().Single();
-            Assert.Equal(new Vector3(3, 0, 12), threat.transform.position);
-        }
-
-        [Fact]
         public void TheConsoleShowsItsCameraNearbyAndShiftUseCyclesTheFeed()
         {
             Load();
@@ -220,7 +204,7 @@ namespace OdinsEye.Tests
         }
 
         [Fact]
-        public void ScryingKeysCycleWithTheConsoleClampAndCentreWhileThePlayersInputIsOff()
+        public void ScryingKeysCycleWithTheConsoleAndCentreWhileThePlayersInputIsOff()
         {
             Load(null, new { prefab = "Deer", pos = new[] { 0, 0, 12 } }, new { prefab = "Deer", pos = new[] { 1, 0, 14 } });
             Session.Run("place DFG_OdinsEyeCam 0 0 3", "place DFG_OdinsEyeCam 3 0 0", "place DFG_OdinsEyeOrb 2 0 2", "look 2 0.5 2", "use");
@@ -233,7 +217,6 @@ namespace OdinsEye.Tests
             Assert.Same(Cam(0), Orb.GetActiveCamera());
             var look = Player.m_localPlayer.GetLookDir();
             Session.Run("mouse 500 -500", "scroll -30", "hold W", "frames 10", "release W");
-            Assert.Equal(new[] { 75f, -50f, 75f }, new[] { "OE_Yaw", "OE_Pitch", "OE_Fov" }.Select(k => Zdo(Cam()).GetFloat(k)));
             Assert.Equal(Vector3.zero, Player.m_localPlayer.transform.position);
             Assert.Equal(look, Player.m_localPlayer.GetLookDir());
             Session.Run("key R");

@@ -14,16 +14,10 @@ namespace OdinsEye.Tests
 
         static List<string> Tips(string text) => Controls(text).Select(c => c.Enabled ? c.Tooltip : "off").ToList();
 
-        static void Open(Action<JObject> edit = null)
-        {
-            Load(w => { Session.Cheats(w); edit?.Invoke(w); });
-            Session.Open(Tab.Teleport);
-        }
-
         [Fact]
         public void PickOnTheMapTeleportsAndClosingCancels()
         {
-            Open();
+            OpenWithCheats(Tab.Teleport);
             Click("Pick a spot on the map");
             Run("frames 1");
             Assert.False(Menu.IsOpen);
@@ -34,7 +28,7 @@ namespace OdinsEye.Tests
             Assert.Equal("goto 200 200", Commands.LastCommand);
             Assert.False(Minimap.IsOpen());
 
-            Open();
+            OpenWithCheats(Tab.Teleport);
             Click("Pick a spot on the map");
             Run("key Escape", "key M", "click 1060 440");
             Assert.Equal(Vector3.zero, Me);
@@ -43,24 +37,9 @@ namespace OdinsEye.Tests
         }
 
         [Fact]
-        public void BackReturnsAndSurvivesARefusal()
-        {
-            Open();
-            Run("console goto 100 50");
-            Click("Back");
-            Assert.Equal(new Vector3(100, 0, 50), Me);
-            Assert.Equal("can't teleport again just yet", Commands.LastOutput);
-            Run("wait 2.1");
-            Click("Back");
-            Run("frames 1");
-            Assert.Equal(Vector3.zero, Me);
-            Assert.False(Control("Back").Enabled);
-        }
-
-        [Fact]
         public void BackKeepsTenHopsOf10MPerWorld()
         {
-            Open();
+            OpenWithCheats(Tab.Teleport);
             Run("console goto 9 0", "wait 2.1");
             Assert.False(Control("Back").Enabled);
             for (int i = 1; i <= 11; i++) Run($"console goto {i * 100} 0", "wait 2.1");
@@ -69,7 +48,7 @@ namespace OdinsEye.Tests
             Assert.False(Control("Back").Enabled);
             Run("console goto 500 0", "frames 1");
             Assert.True(Control("Back").Enabled);
-            Open();
+            OpenWithCheats(Tab.Teleport);
             Assert.False(Control("Back").Enabled);
         }
 
@@ -77,7 +56,7 @@ namespace OdinsEye.Tests
         public void SaveThisSpotWritesTheFileAndNamesSpotN()
         {
             Restart(typeof(Spots), "OdinsEye.spots.txt");
-            Open();
+            OpenWithCheats(Tab.Teleport);
             Click(GUIRecord.LastFrame.First(c => c.Kind == "textfield" && c.Rect.y == Control("Save this spot").Rect.y));
             Run("type Home");
             Click("Save this spot");
@@ -95,18 +74,18 @@ namespace OdinsEye.Tests
         public void NewRunReadsThisWorldsSpotsAndDeleteRewrites()
         {
             Restart(typeof(Spots), "OdinsEye.spots.txt", "Midgard\tHome\t1\t2", "Asgard\tHall\t5\t6", "Midgard\tbad\t1", "Midgard\tBoat\t-7.5\t8");
-            Open();
+            OpenWithCheats(Tab.Teleport);
             Assert.Equal(new[] { "goto 1 2", "goto -8 8" }, Tips("Go"));
             Click(Controls("Delete")[0]);
             Assert.Equal(new[] { "Asgard\tHall\t5\t6", "Midgard\tBoat\t-7.5\t8" }, File.ReadAllLines(SpotsFile));
-            Open(w => w["world"] = "Asgard");
+            OpenWithCheats(Tab.Teleport, w => w["world"] = "Asgard");
             Assert.Equal(new[] { "goto 5 6" }, Tips("Go"));
         }
 
         [Fact]
         public void PlayersGoToAndBring()
         {
-            Open();
+            OpenWithCheats(Tab.Teleport);
             // Bjorn shares his position, Bjornsson's is his character's, Astrid's is unknown.
             Assert.Equal(new[] { "goto 120 40", "goto -80 300" }, Tips("Go to"));
             Assert.Contains("another name contains theirs", Controls("Bring")[0].Tooltip);
@@ -120,16 +99,16 @@ namespace OdinsEye.Tests
         [Fact]
         public void BringWordIsUniqueIgnoringCaseAndNoPlayersSaysSo()
         {
-            Open(w => w["players"] = JArray.Parse("[{name:'Red Erik'},{name:'Redbeard'},{name:'eri'}]"));
+            OpenWithCheats(Tab.Teleport, w => w["players"] = JArray.Parse("[{name:'Red Erik'},{name:'Redbeard'},{name:'eri'}]"));
             Assert.Equal(new[] { "recall Erik", "recall Redbeard", "off" }, Tips("Bring"));
-            Open(w => w["players"] = new JArray());
+            OpenWithCheats(Tab.Teleport, w => w["players"] = new JArray());
             Control("No other players here.");
         }
 
         [Fact]
         public void TradersLocationsAndBiomesPerWorld()
         {
-            Open();
+            OpenWithCheats(Tab.Teleport);
             Click("Eikthyr");
             Assert.Equal(new Vector3(150, 0, -225), Me);
             var hint = Control("Search locations...").Rect;
@@ -143,7 +122,7 @@ namespace OdinsEye.Tests
             Click("Swamp");
             Assert.Equal(new Vector3(-800, 0, 200), Me);
 
-            Open(w => w["locations"] = JArray.Parse("[{name:'Hildir_camp'},{name:'Dragonqueen'},{name:'GDKing',enabled:false}]"));
+            OpenWithCheats(Tab.Teleport, w => w["locations"] = JArray.Parse("[{name:'Hildir_camp'},{name:'Dragonqueen'},{name:'GDKing',enabled:false}]"));
             Assert.Equal(new[] { "findtp Hildir_camp", "findtp Dragonqueen", "findtp Dragonqueen", "findtp Hildir_camp" },
                 GUIRecord.LastFrame.Where(c => c.Tooltip.StartsWith("findtp")).Select(c => c.Tooltip));
         }

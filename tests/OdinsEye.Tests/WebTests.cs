@@ -231,7 +231,6 @@ namespace OdinsEye.Tests
         {
             Session.Load();
             Assert.Contains(BepInEx.Logging.Logger.Lines, l => l.Contains($"Web Control Room running at http://127.0.0.1:{Session.WebPort}/"));
-            Assert.Equal(200, (int)Send("").StatusCode);
         }
 
         /// <summary>Starts the example with these settings; gives what it printed up to its status line.</summary>

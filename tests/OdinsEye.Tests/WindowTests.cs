@@ -31,10 +31,6 @@ namespace OdinsEye.Tests
         static string Selected => GUIRecord.LastFrame.First(c => c.Kind == "button" && c.Text.StartsWith("<color=#e8c77e><b>")).PlainText;
         static int Tamed => Character.GetAllCharacters().Count(c => c != null && !c.IsDead() && c.IsTamed());
 
-        /// <summary>Moves the mouse onto a point.</summary>
-        static void MouseTo(Vector2 p) =>
-            Session.Run(FormattableString.Invariant($"mouse {p.x - UnityEngine.Input.pointer.x} {p.y - UnityEngine.Input.pointer.y}"));
-
         [Fact]
         public void HomeOpensTheWindowWithTitleTabsBannerBodyAndFooterAndHomeClosesIt()
         {
@@ -156,10 +152,12 @@ namespace OdinsEye.Tests
             Session.Open(Tab.Admin);
             Assert.NotNull(GUIRecord.Find("Cheats only work in single player or a world you host. You're not an admin here."));
             Assert.Null(GUIRecord.Find("Turn on dev commands"));
+            Tall.Show("World: Midgard   you are not an admin");
             Assert.False(GUIRecord.Find("Save world now").Enabled);
             Session.Load(w => { w["server"] = false; w["admin"] = true; });
             Session.Open(Tab.Admin);
             Assert.NotNull(GUIRecord.Find("Cheats only work in single player or a world you host. Admin tools work here."));
+            Tall.Show("World: Midgard   you are an admin");
             Session.Click("Save world now");
             Assert.Equal(1, ZNet.instance.m_saves);
         }
@@ -209,12 +207,12 @@ namespace OdinsEye.Tests
         {
             Session.Load(Session.Cheats);
             Session.Open(Tab.Creatures);
-            MouseTo(GUIRecord.Find("Tame every tameable creature").Rect.center);
+            Session.Hover("Tame every tameable creature");
             Assert.Equal("Runs: tame", Footer.PlainText);
-            MouseTo(GUIRecord.Find("Heal tames").Rect.center);
+            Session.Hover("Heal tames");
             Assert.Equal("Odin's Eye's own cheat: there's no console command for this.", Footer.PlainText);
             Session.Click("Tame every tameable creature");
-            MouseTo(GUIRecord.Find("Odin's Eye").Rect.center);
+            Session.Hover("Odin's Eye");
             Assert.Equal($"<color=#e8c77e>> tame</color>   <color={Muted}>Tamed 1 creatures</color>", Footer.Text);
         }
 
@@ -226,29 +224,14 @@ namespace OdinsEye.Tests
             Session.Click("Kill tamed creatures");
             Session.Run("console devcommands");
             Session.Click("Yes, do it");
-            MouseTo(GUIRecord.Find("Odin's Eye").Rect.center);
+            Session.Hover("Odin's Eye");
             Assert.EndsWith($"<color={Red}>'killtame' is not valid in the current context.</color>", Footer.Text);
             Session.Click("Admin");
             Session.Click(GUIRecord.LastFrame.Where(c => c.Kind == "textfield").ElementAt(1));
             Session.Retype("<color=red>Loki</color>");
             Session.Click("Unban");
-            MouseTo(GUIRecord.Find("Odin's Eye").Rect.center);
+            Session.Hover("Odin's Eye");
             Assert.EndsWith($"<color={Muted}>Not banned: Loki</color>", Footer.Text);
-        }
-
-        [Fact]
-        public void ADestructiveButtonAsksFirstShowingTheLineAndRunsOnlyOnYes()
-        {
-            Session.Load(Session.Cheats);
-            Session.Open(Tab.Creatures);
-            Session.Click("Kill tamed creatures");
-            Assert.NotNull(GUIRecord.Find("Kill every tamed creature nearby?"));
-            Assert.NotNull(GUIRecord.Find("> killtame"));
-            Session.Click("Cancel");
-            Assert.Equal(1, Tamed);
-            Session.Click("Kill tamed creatures");
-            Session.Click("Yes, do it");
-            Assert.Equal(0, Tamed);
         }
 
         [Fact]

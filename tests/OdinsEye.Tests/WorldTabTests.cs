@@ -52,15 +52,10 @@ namespace OdinsEye.Tests
 
     public class WorldTabTests
     {
-        static void Open(Action<JObject> edit = null)
-        {
-            Session.OpenWithCheats(Tab.World, edit);
-        }
-
         [Fact]
         public void TimeShowsDayAndClockAndSetsOrSkipsItInTheWorldsDayLength()
         {
-            Open(w => { w["dayLength"] = 2400; w["time"] = 3000; });
+            Session.OpenWithCheats(Tab.World, w => { w["dayLength"] = 2400; w["time"] = 3000; });
             Tall.Show("Day 1, 06:00");
             Tall.Click("Noon");
             Tall.Show("Day 1, 12:00  (time frozen by tod)");
@@ -78,7 +73,7 @@ namespace OdinsEye.Tests
         [Fact]
         public void WeatherIsForcedFromTheListAndWindAndGameSpeedAreSet()
         {
-            Open();
+            Session.OpenWithCheats(Tab.World);
             Tall.Click("Rain");
             Tall.Show("Forced: Rain");
             Assert.Equal("<color=#e8c77e><b>Rain</b></color>", Tall.Show("env Rain").Text);
@@ -99,7 +94,7 @@ namespace OdinsEye.Tests
         [Fact]
         public void RaidsStartFromTheListAtRandomAndStop()
         {
-            Open();
+            Session.OpenWithCheats(Tab.World);
             Tall.Click("foresttrolls");
             Tall.Show("Active: foresttrolls");
             Tall.Click("Stop raid");
@@ -111,7 +106,7 @@ namespace OdinsEye.Tests
         [Fact]
         public void CleanUpKillsAfterAskingRemovesClutterAndSwitchesSpawns()
         {
-            Open(w => ((JArray)w["objects"]).Add(JObject.Parse("{ \"prefab\": \"Wood\", \"pos\": [3, 0, 3] }")));
+            Session.OpenWithCheats(Tab.World, w => ((JArray)w["objects"]).Add(JObject.Parse("{ \"prefab\": \"Wood\", \"pos\": [3, 0, 3] }")));
             string[] Alive() => Character.GetAllCharacters().Where(c => !c.IsPlayer() && !c.IsDead()).Select(c => Utils.GetPrefabName(c.gameObject)).ToArray();
             Tall.Click("Kill enemies");
             Assert.Equal(4, Alive().Length);
@@ -134,7 +129,7 @@ namespace OdinsEye.Tests
         [Fact]
         public void OwnCheatsSpeedUpWhatIsWithin30mAndReport()
         {
-            Open(w => ((JArray)w["objects"]).Add(JObject.Parse("{ \"prefab\": \"smelter\", \"pos\": [40, 0, 0], \"call\": { \"QueueOre\": [ \"CopperOre\" ] } }")));
+            Session.OpenWithCheats(Tab.World, w => ((JArray)w["objects"]).Add(JObject.Parse("{ \"prefab\": \"smelter\", \"pos\": [40, 0, 0], \"call\": { \"QueueOre\": [ \"CopperOre\" ] } }")));
             Assert.Contains("message: TopLeft: Grew 1, 1 can't grow where they are", Tall.Click("Grow plants"));
             Assert.Contains("message: TopLeft: Finish production: 3 items from 1 stations, 1 fermenters ready", Tall.Click("Finish production"));
             Assert.Contains("message: TopLeft: Cook food: 1 done", Tall.Click("Cook food"));
@@ -154,7 +149,7 @@ namespace OdinsEye.Tests
             Session.Load();
             Session.Open(Tab.World);
             Assert.False(Tall.Show("Burn food").Enabled);
-            Open();
+            Session.OpenWithCheats(Tab.World);
             Tall.Click("Cook food");
             Tall.Click("Burn food");
             Assert.Contains("slots: Coal Burnt", Tall.Status());
@@ -163,7 +158,7 @@ namespace OdinsEye.Tests
         [Fact]
         public void BossProgressUnlocksAndWorldModifiersSetTheWorldKeys()
         {
-            Open();
+            Session.OpenWithCheats(Tab.World);
             Tall.Click("Bonemass");
             Tall.Click("Eikthyr");
             Tall.Click("All recipes");
@@ -183,7 +178,7 @@ namespace OdinsEye.Tests
         [Fact]
         public void WorldKeysAreSetFromTheFieldWithOneRowOfSuggestionsAndRemovedFromTheList()
         {
-            Open();
+            Session.OpenWithCheats(Tab.World);
             Assert.False(Tall.Show("Set").Enabled);
             Tall.Type("Key and value, e.g. EnemyDamage 200", 0f, "e");
             Session.Run("scroll -50");
