@@ -17,11 +17,8 @@ namespace UnityEngine
         public static Matrix4x4 matrix { get => IMGUI.Matrix; set => IMGUI.Matrix = value; }
         public static bool enabled { get; set; } = true;
         public static Color color { get; set; } = Color.white;
-        public static Color backgroundColor { get; set; } = Color.white;
-        public static Color contentColor { get; set; } = Color.white;
         public static bool changed { get; set; }
         public static string tooltip { get; set; } = "";
-        public static int depth { get; set; }
 
         /// <summary>What each OnGUI pass starts with.</summary>
         internal static void BeginPass()
@@ -29,7 +26,7 @@ namespace UnityEngine
             s_skin = null;
             matrix = Matrix4x4.identity;
             enabled = true;
-            color = backgroundColor = contentColor = Color.white;
+            color = Color.white;
             changed = false;
             tooltip = "";
         }
@@ -66,18 +63,9 @@ namespace UnityEngine
 
         // ---------------------------------------------------------------- labels and boxes
 
-        public static void Label(Rect position, string text) => Label(position, new GUIContent(text), skin.label);
-        public static void Label(Rect position, Texture image) => Label(position, new GUIContent(image), skin.label);
-        public static void Label(Rect position, GUIContent content) => Label(position, content, skin.label);
         public static void Label(Rect position, string text, GUIStyle style) => Label(position, new GUIContent(text), style);
-        public static void Label(Rect position, Texture image, GUIStyle style) => Label(position, new GUIContent(image), style);
         public static void Label(Rect position, GUIContent content, GUIStyle style) => Draw("label", position, content);
 
-        public static void Box(Rect position, string text) => Box(position, new GUIContent(text), skin.box);
-        public static void Box(Rect position, Texture image) => Box(position, new GUIContent(image), skin.box);
-        public static void Box(Rect position, GUIContent content) => Box(position, content, skin.box);
-        public static void Box(Rect position, string text, GUIStyle style) => Box(position, new GUIContent(text), style);
-        public static void Box(Rect position, Texture image, GUIStyle style) => Box(position, new GUIContent(image), style);
         public static void Box(Rect position, GUIContent content, GUIStyle style)
         {
             GUIUtility.GetControlID(FocusType.Passive);
@@ -95,10 +83,7 @@ namespace UnityEngine
         // ---------------------------------------------------------------- buttons and toggles
 
         public static bool Button(Rect position, string text) => Button(position, new GUIContent(text), skin.button);
-        public static bool Button(Rect position, Texture image) => Button(position, new GUIContent(image), skin.button);
         public static bool Button(Rect position, GUIContent content) => Button(position, content, skin.button);
-        public static bool Button(Rect position, string text, GUIStyle style) => Button(position, new GUIContent(text), style);
-        public static bool Button(Rect position, Texture image, GUIStyle style) => Button(position, new GUIContent(image), style);
         public static bool Button(Rect position, GUIContent content, GUIStyle style)
         {
             int id = GUIUtility.GetControlID(FocusType.Passive, position);
@@ -108,10 +93,7 @@ namespace UnityEngine
         }
 
         public static bool Toggle(Rect position, bool value, string text) => Toggle(position, value, new GUIContent(text), skin.toggle);
-        public static bool Toggle(Rect position, bool value, Texture image) => Toggle(position, value, new GUIContent(image), skin.toggle);
         public static bool Toggle(Rect position, bool value, GUIContent content) => Toggle(position, value, content, skin.toggle);
-        public static bool Toggle(Rect position, bool value, string text, GUIStyle style) => Toggle(position, value, new GUIContent(text), style);
-        public static bool Toggle(Rect position, bool value, Texture image, GUIStyle style) => Toggle(position, value, new GUIContent(image), style);
         public static bool Toggle(Rect position, bool value, GUIContent content, GUIStyle style)
         {
             int id = GUIUtility.GetControlID(FocusType.Passive, position);
@@ -122,9 +104,7 @@ namespace UnityEngine
 
         // ---------------------------------------------------------------- text field and slider
 
-        public static string TextField(Rect position, string text) => TextField(position, text, -1, skin.textField);
         public static string TextField(Rect position, string text, int maxLength) => TextField(position, text, maxLength, skin.textField);
-        public static string TextField(Rect position, string text, GUIStyle style) => TextField(position, text, -1, style);
         public static string TextField(Rect position, string text, int maxLength, GUIStyle style)
         {
             if (text == null) throw new ArgumentNullException(nameof(text));
@@ -206,15 +186,7 @@ namespace UnityEngine
             return value;
         }
 
-        // ---------------------------------------------------------------- groups and scroll views
-
-        public static void BeginGroup(Rect position) => BeginGroup(position, GUIStyle.none);
-        public static void BeginGroup(Rect position, GUIStyle style)
-        {
-            GUIUtility.GetControlID(FocusType.Passive);
-            IMGUI.PushClip(position, Vector2.zero, null);
-        }
-        public static void EndGroup() => IMGUI.PopClip();
+        // ---------------------------------------------------------------- scroll views
 
         sealed class ScrollViewState
         {
@@ -279,9 +251,7 @@ namespace UnityEngine
         public static string systemCopyBuffer { get; set; } = "";
 
         public static int GetControlID(FocusType focus) => IMGUI.NewId();
-        public static int GetControlID(int hint, FocusType focus) => IMGUI.NewId();
         public static int GetControlID(FocusType focus, Rect position) => IMGUI.NewId();
-        public static int GetControlID(int hint, FocusType focus, Rect position) => IMGUI.NewId();
         public static object GetStateObject(Type t, int controlID) => IMGUI.State(t, controlID);
     }
 
@@ -306,7 +276,6 @@ namespace UnityEngine
         public void MoveTextEnd() => cursorIndex = selectIndex = _text.Length;
         public void MoveLeft() => cursorIndex = selectIndex = hasSelection ? Mathf.Min(Caret, selectIndex) : Mathf.Max(0, Caret - 1);
         public void MoveRight() => cursorIndex = selectIndex = hasSelection ? Mathf.Max(Caret, selectIndex) : Mathf.Min(_text.Length, Caret + 1);
-        public void SelectAll() { selectIndex = 0; cursorIndex = _text.Length; }
 
         public bool DeleteSelection()
         {

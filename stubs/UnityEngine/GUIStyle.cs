@@ -17,7 +17,6 @@ namespace UnityEngine
     public class Font : Object
     {
         public Font() { }
-        public Font(string name) { this.name = name; }
     }
 
     public class GUIContent
@@ -28,14 +27,9 @@ namespace UnityEngine
         public Texture image { get; set; }
         public string tooltip { get; set; } = "";
 
-        public GUIContent() { }
         public GUIContent(string text) : this(text, null, "") { }
-        public GUIContent(Texture image) : this("", image, "") { }
-        public GUIContent(string text, Texture image) : this(text, image, "") { }
         public GUIContent(string text, string tooltip) : this(text, null, tooltip) { }
-        public GUIContent(Texture image, string tooltip) : this("", image, tooltip) { }
         public GUIContent(string text, Texture image, string tooltip) { this.text = text; this.image = image; this.tooltip = tooltip; }
-        public GUIContent(GUIContent src) : this(src.text, src.image, src.tooltip) { }
     }
 
     public class GUIStyleState
@@ -47,9 +41,6 @@ namespace UnityEngine
     public class GUIStyle
     {
         const int DefaultFontSize = 13;
-        static GUIStyle s_none;
-
-        public static GUIStyle none => s_none ?? (s_none = new GUIStyle { name = "none" });
 
         public string name { get; set; } = "";
         public GUIStyleState normal { get; set; } = new GUIStyleState();
@@ -59,11 +50,9 @@ namespace UnityEngine
         public GUIStyleState onNormal { get; set; } = new GUIStyleState();
         public GUIStyleState onHover { get; set; } = new GUIStyleState();
         public GUIStyleState onActive { get; set; } = new GUIStyleState();
-        public GUIStyleState onFocused { get; set; } = new GUIStyleState();
         public RectOffset border { get; set; } = new RectOffset();
         public RectOffset padding { get; set; } = new RectOffset();
         public RectOffset margin { get; set; } = new RectOffset();
-        public RectOffset overflow { get; set; } = new RectOffset();
         public Font font { get; set; }
         public int fontSize { get; set; }
         public FontStyle fontStyle { get; set; }
@@ -71,11 +60,8 @@ namespace UnityEngine
         public bool wordWrap { get; set; }
         public bool richText { get; set; } = true;
         public TextClipping clipping { get; set; }
-        public Vector2 contentOffset { get; set; }
         public float fixedWidth { get; set; }
         public float fixedHeight { get; set; }
-        public bool stretchWidth { get; set; } = true;
-        public bool stretchHeight { get; set; }
 
         public GUIStyle() { }
 
@@ -84,11 +70,11 @@ namespace UnityEngine
             if (other == null) return;
             name = other.name;
             normal = Copy(other.normal); hover = Copy(other.hover); active = Copy(other.active); focused = Copy(other.focused);
-            onNormal = Copy(other.onNormal); onHover = Copy(other.onHover); onActive = Copy(other.onActive); onFocused = Copy(other.onFocused);
-            border = Copy(other.border); padding = Copy(other.padding); margin = Copy(other.margin); overflow = Copy(other.overflow);
+            onNormal = Copy(other.onNormal); onHover = Copy(other.onHover); onActive = Copy(other.onActive);
+            border = Copy(other.border); padding = Copy(other.padding); margin = Copy(other.margin);
             font = other.font; fontSize = other.fontSize; fontStyle = other.fontStyle; alignment = other.alignment;
-            wordWrap = other.wordWrap; richText = other.richText; clipping = other.clipping; contentOffset = other.contentOffset;
-            fixedWidth = other.fixedWidth; fixedHeight = other.fixedHeight; stretchWidth = other.stretchWidth; stretchHeight = other.stretchHeight;
+            wordWrap = other.wordWrap; richText = other.richText; clipping = other.clipping;
+            fixedWidth = other.fixedWidth; fixedHeight = other.fixedHeight;
         }
 
         static GUIStyleState Copy(GUIStyleState s) => new GUIStyleState { background = s.background, textColor = s.textColor };
@@ -138,18 +124,14 @@ namespace UnityEngine
     {
         static GUISkin s_builtIn;
 
-        public Font font { get; set; }
         public GUIStyle box { get; set; } = new GUIStyle();
         public GUIStyle button { get; set; } = new GUIStyle();
         public GUIStyle toggle { get; set; } = new GUIStyle();
         public GUIStyle label { get; set; } = new GUIStyle();
         public GUIStyle textField { get; set; } = new GUIStyle();
-        public GUIStyle textArea { get; set; } = new GUIStyle();
         public GUIStyle window { get; set; } = new GUIStyle();
         public GUIStyle horizontalSlider { get; set; } = new GUIStyle();
         public GUIStyle horizontalSliderThumb { get; set; } = new GUIStyle();
-        public GUIStyle verticalSlider { get; set; } = new GUIStyle();
-        public GUIStyle verticalSliderThumb { get; set; } = new GUIStyle();
         public GUIStyle horizontalScrollbar { get; set; } = new GUIStyle();
         public GUIStyle horizontalScrollbarThumb { get; set; } = new GUIStyle();
         public GUIStyle verticalScrollbar { get; set; } = new GUIStyle();
@@ -169,13 +151,10 @@ namespace UnityEngine
                 s_builtIn.button = Style("button", 6, 6, 3, 3, TextAnchor.MiddleCenter);
                 s_builtIn.toggle = Style("toggle", 15, 0, 3, 0);
                 s_builtIn.textField = Style("textfield", 3, 3, 3, 3, clip: true);
-                s_builtIn.textArea = Style("textarea", 3, 3, 3, 3, clip: true, wordWrap: true);
                 s_builtIn.box = Style("box", 4, 4, 4, 4, TextAnchor.UpperCenter);
                 s_builtIn.window = Style("window", 8, 8, 18, 8, TextAnchor.UpperCenter);
                 s_builtIn.horizontalSlider = Style("horizontalslider", 0, 0, 0, 0, height: 12f);
                 s_builtIn.horizontalSliderThumb = Style("horizontalsliderthumb", 0, 0, 0, 0, width: 10f, height: 12f);
-                s_builtIn.verticalSlider = Style("verticalslider", 0, 0, 0, 0, width: 12f);
-                s_builtIn.verticalSliderThumb = Style("verticalsliderthumb", 0, 0, 0, 0, width: 12f, height: 10f);
                 s_builtIn.horizontalScrollbar = Style("horizontalscrollbar", 0, 0, 0, 0, height: 15f);
                 s_builtIn.horizontalScrollbarThumb = Style("horizontalscrollbarthumb", 0, 0, 0, 0, height: 13f);
                 s_builtIn.verticalScrollbar = Style("verticalscrollbar", 0, 0, 0, 0, width: 15f);
@@ -194,7 +173,7 @@ namespace UnityEngine
                 alignment = alignment, clipping = clip ? TextClipping.Clip : TextClipping.Overflow, wordWrap = wordWrap,
                 fixedWidth = width, fixedHeight = height
             };
-            foreach (var state in new[] { s.normal, s.hover, s.active, s.focused, s.onNormal, s.onHover, s.onActive, s.onFocused })
+            foreach (var state in new[] { s.normal, s.hover, s.active, s.focused, s.onNormal, s.onHover, s.onActive })
                 state.textColor = new Color(0.9f, 0.9f, 0.9f);
             return s;
         }

@@ -14,12 +14,10 @@ namespace UnityEngine
         public float magnitude => (float)Math.Sqrt(x * x + y * y);
         public static Vector2 Min(Vector2 a, Vector2 b) => new Vector2(Math.Min(a.x, b.x), Math.Min(a.y, b.y));
         public static Vector2 Max(Vector2 a, Vector2 b) => new Vector2(Math.Max(a.x, b.x), Math.Max(a.y, b.y));
-        public static float Distance(Vector2 a, Vector2 b) => (a - b).magnitude;
         public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
         public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
         public static Vector2 operator -(Vector2 a) => new Vector2(-a.x, -a.y);
         public static Vector2 operator *(Vector2 a, float d) => new Vector2(a.x * d, a.y * d);
-        public static Vector2 operator *(float d, Vector2 a) => new Vector2(a.x * d, a.y * d);
         public static Vector2 operator /(Vector2 a, float d) => new Vector2(a.x / d, a.y / d);
         public static bool operator ==(Vector2 a, Vector2 b) => (a - b).magnitude < 1e-5f;
         public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
@@ -42,7 +40,6 @@ namespace UnityEngine
         public static Vector3 forward => new Vector3(0f, 0f, 1f);
         public static Vector3 back => new Vector3(0f, 0f, -1f);
         public static Vector3 right => new Vector3(1f, 0f, 0f);
-        public static Vector3 left => new Vector3(-1f, 0f, 0f);
         public float sqrMagnitude => x * x + y * y + z * z;
         public float magnitude => (float)Math.Sqrt(sqrMagnitude);
         public Vector3 normalized { get { float m = magnitude; return m > 1e-5f ? this / m : zero; } }
@@ -50,7 +47,6 @@ namespace UnityEngine
         public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
         public static Vector3 Cross(Vector3 a, Vector3 b) => new Vector3(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
         public static Vector3 Scale(Vector3 a, Vector3 b) => new Vector3(a.x * b.x, a.y * b.y, a.z * b.z);
-        public static Vector3 Lerp(Vector3 a, Vector3 b, float t) { t = Mathf.Clamp01(t); return a + (b - a) * t; }
         public static float Angle(Vector3 from, Vector3 to)
         {
             float d = (float)Math.Sqrt(from.sqrMagnitude * to.sqrMagnitude);
@@ -112,8 +108,6 @@ namespace UnityEngine
             }
         }
 
-        public static float Angle(Quaternion a, Quaternion b) => Vector3.Angle(a * Vector3.forward, b * Vector3.forward);
-
         public static Quaternion operator *(Quaternion a, Quaternion b) => new Quaternion(
             a.w * b.x + a.x * b.w + a.y * b.z - a.z * b.y,
             a.w * b.y + a.y * b.w + a.z * b.x - a.x * b.z,
@@ -134,17 +128,11 @@ namespace UnityEngine
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:0.00000}, {1:0.00000}, {2:0.00000}, {3:0.00000})", x, y, z, w);
     }
 
-    /// <summary>Row-major 4x4 matrix: m[row, column].</summary>
+    /// <summary>Row-major 4x4 matrix.</summary>
     public struct Matrix4x4
     {
         float[] _m;
         float[] M => _m ?? (_m = new float[16]);
-
-        public float this[int row, int column]
-        {
-            get => M[row * 4 + column];
-            set { var m = (float[])M.Clone(); m[row * 4 + column] = value; _m = m; }
-        }
 
         public static Matrix4x4 identity
         {
@@ -156,42 +144,10 @@ namespace UnityEngine
             var r = identity; r._m[0] = s.x; r._m[5] = s.y; r._m[10] = s.z; return r;
         }
 
-        public static Matrix4x4 Translate(Vector3 t)
-        {
-            var r = identity; r._m[3] = t.x; r._m[7] = t.y; r._m[11] = t.z; return r;
-        }
-
-        public static Matrix4x4 Rotate(Quaternion q)
-        {
-            var r = identity;
-            Vector3 a = q * Vector3.right, b = q * Vector3.up, c = q * Vector3.forward;
-            r._m[0] = a.x; r._m[4] = a.y; r._m[8] = a.z;
-            r._m[1] = b.x; r._m[5] = b.y; r._m[9] = b.z;
-            r._m[2] = c.x; r._m[6] = c.y; r._m[10] = c.z;
-            return r;
-        }
-
-        public static Matrix4x4 TRS(Vector3 t, Quaternion q, Vector3 s) => Translate(t) * Rotate(q) * Scale(s);
-
-        public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b)
-        {
-            var r = new Matrix4x4 { _m = new float[16] };
-            for (int i = 0; i < 4; i++)
-                for (int j = 0; j < 4; j++)
-                {
-                    float s = 0f;
-                    for (int k = 0; k < 4; k++) s += a.M[i * 4 + k] * b.M[k * 4 + j];
-                    r._m[i * 4 + j] = s;
-                }
-            return r;
-        }
-
         public Vector3 MultiplyPoint3x4(Vector3 p) => new Vector3(
             M[0] * p.x + M[1] * p.y + M[2] * p.z + M[3],
             M[4] * p.x + M[5] * p.y + M[6] * p.z + M[7],
             M[8] * p.x + M[9] * p.y + M[10] * p.z + M[11]);
-
-        public Vector3 MultiplyPoint(Vector3 p) => MultiplyPoint3x4(p);
 
         public Matrix4x4 inverse
         {
@@ -241,7 +197,6 @@ namespace UnityEngine
         public Vector2 center => new Vector2(x + width * 0.5f, y + height * 0.5f);
         public bool Contains(Vector2 p) => p.x >= xMin && p.x < xMax && p.y >= yMin && p.y < yMax;
         public bool Contains(Vector3 p) => Contains(new Vector2(p.x, p.y));
-        public bool Overlaps(Rect o) => o.xMax > xMin && o.xMin < xMax && o.yMax > yMin && o.yMin < yMax;
         public static bool operator ==(Rect a, Rect b) => a.x == b.x && a.y == b.y && a.width == b.width && a.height == b.height;
         public static bool operator !=(Rect a, Rect b) => !(a == b);
         public override bool Equals(object o) => o is Rect r && this == r;
@@ -270,8 +225,6 @@ namespace UnityEngine
         public static Color red => new Color(1f, 0f, 0f, 1f);
         public static Color green => new Color(0f, 1f, 0f, 1f);
         public static Color blue => new Color(0f, 0f, 1f, 1f);
-        public static Color yellow => new Color(1f, 0.92156863f, 0.015686275f, 1f);
-        public static Color gray => new Color(0.5f, 0.5f, 0.5f, 1f);
         public static Color Lerp(Color x, Color y, float t)
         {
             t = Mathf.Clamp01(t);
@@ -292,7 +245,6 @@ namespace UnityEngine
         public const float PI = (float)Math.PI;
         public const float Deg2Rad = PI / 180f;
         public const float Rad2Deg = 180f / PI;
-        public const float Epsilon = float.Epsilon;
         public static float Max(float a, float b) => a > b ? a : b;
         public static int Max(int a, int b) => a > b ? a : b;
         public static float Min(float a, float b) => a < b ? a : b;
@@ -303,22 +255,15 @@ namespace UnityEngine
         public static int Clamp(int v, int min, int max) => v < min ? min : v > max ? max : v;
         public static float Clamp01(float v) => Clamp(v, 0f, 1f);
         public static float Floor(float v) => (float)Math.Floor(v);
-        public static float Ceil(float v) => (float)Math.Ceiling(v);
         public static float Round(float v) => (float)Math.Round(v, MidpointRounding.ToEven);
         public static int FloorToInt(float v) => (int)Math.Floor(v);
         public static int CeilToInt(float v) => (int)Math.Ceiling(v);
         public static int RoundToInt(float v) => (int)Math.Round(v, MidpointRounding.ToEven);
         public static float Sqrt(float v) => (float)Math.Sqrt(v);
         public static float Sin(float v) => (float)Math.Sin(v);
-        public static float Cos(float v) => (float)Math.Cos(v);
-        public static float Atan2(float y, float x) => (float)Math.Atan2(y, x);
         public static float Pow(float v, float p) => (float)Math.Pow(v, p);
-        public static float Sign(float v) => v >= 0f ? 1f : -1f;
         public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
-        public static float InverseLerp(float a, float b, float v) => a != b ? Clamp01((v - a) / (b - a)) : 0f;
         public static float Repeat(float t, float length) => Clamp(t - Floor(t / length) * length, 0f, length);
-        public static float MoveTowards(float current, float target, float maxDelta) =>
-            Math.Abs(target - current) <= maxDelta ? target : current + Sign(target - current) * maxDelta;
         public static bool Approximately(float a, float b) =>
             Math.Abs(b - a) < Math.Max(1E-06f * Math.Max(Math.Abs(a), Math.Abs(b)), 1.1754944E-38f * 8f);
     }

@@ -23,8 +23,6 @@ namespace UnityEngine
             {
                 case PrimitiveType.Sphere: go.AddComponent<SphereCollider>(); break;
                 case PrimitiveType.Cube: go.AddComponent<BoxCollider>(); break;
-                case PrimitiveType.Capsule:
-                case PrimitiveType.Cylinder: go.AddComponent<CapsuleCollider>(); break;
                 default: go.AddComponent<MeshCollider>().sharedMesh = mesh; break;
             }
             return go;

@@ -20,7 +20,6 @@ namespace UnityEngine
     {
         public float x, y, z, w;
         public Vector4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
-        public static Vector4 zero => new Vector4(0f, 0f, 0f, 0f);
     }
 
     public class Texture : Object
@@ -145,7 +144,6 @@ namespace UnityEngine
 
         /// <summary>Allocates the pixels; a texture used before Create is created on first use.</summary>
         public bool Create() { _ = Pixels; return true; }
-        public bool IsCreated() => m_pixels != null;
         /// <summary>Frees the pixels: their content is lost.</summary>
         public void Release() => m_pixels = null;
 
@@ -167,8 +165,6 @@ namespace UnityEngine
 
     public static class Graphics
     {
-        public static void Blit(Texture source, RenderTexture dest) => Blit(source, dest, Vector2.one, Vector2.zero);
-
         /// <summary>Fills dest with source sampled at uv * scale + offset; dest becomes active.</summary>
         public static void Blit(Texture source, RenderTexture dest, Vector2 scale, Vector2 offset)
         {
@@ -217,7 +213,6 @@ namespace UnityEngine
             return true;
         }
 
-        public static byte[] EncodeToJPG(this Texture2D tex) => EncodeToJPG(tex, 75);
         public static byte[] EncodeToJPG(this Texture2D tex, int quality) => Encode(tex, false, Mathf.Clamp(quality, 1, 100));
         public static byte[] EncodeToPNG(this Texture2D tex) => Encode(tex, tex.HasAlpha, 0);
 
@@ -256,7 +251,6 @@ namespace UnityEngine
 
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
-        public Rect textureRect => rect;
         /// <summary>The pivot in pixels from the rect's bottom-left corner.</summary>
         public Vector2 pivot { get; private set; }
         public float pixelsPerUnit { get; private set; }
