@@ -10,7 +10,6 @@ using System.Text;
 using BepInEx;
 using BepInEx.Bootstrap;
 using UnityEngine;
-using Object = UnityEngine.Object;
 
 namespace OdinsEye.Example
 {

@@ -104,23 +104,13 @@ namespace UnityEngine
 
         // ---------------------------------------------------------------- frames
 
-        /// <summary>Runs before each frame's scripts: the game stand-in hooks its own per-frame work here.</summary>
-        public static event Action BeforeFrame;
-
-        public static void Frames(int n)
-        {
-            for (int i = 0; i < n; i++) Frame();
-        }
-
         public static void Frame()
         {
             Time.frameCount++;
-            Time.unscaledDeltaTime = FrameTime;
             Time.unscaledTime += FrameTime;
             Time.deltaTime = FrameTime * Time.timeScale;
             Time.time += Time.deltaTime;
             Input.BeginFrame();
-            BeforeFrame?.Invoke();
 
             var live = s_behaviours.ToArray();
             foreach (var b in live)
@@ -150,13 +140,10 @@ namespace UnityEngine
     public static class Time
     {
         public static float deltaTime { get; internal set; } = Engine.FrameTime;
-        public static float unscaledDeltaTime { get; internal set; } = Engine.FrameTime;
         public static float time { get; internal set; }
         public static float unscaledTime { get; internal set; }
-        public static float fixedDeltaTime { get; set; } = 0.02f;
         public static int frameCount { get; internal set; }
         public static float timeScale { get; set; } = 1f;
-        public static float realtimeSinceStartup => unscaledTime;
     }
 
     public enum CursorLockMode { None, Locked, Confined }
@@ -190,16 +177,11 @@ namespace UnityEngine
         /// <summary>The characters typed this frame.</summary>
         public static string inputString { get; private set; } = "";
         public static Vector3 mousePosition => new Vector3(pointer.x, Screen.height - pointer.y, 0f);
-        public static Vector2 mouseScrollDelta => new Vector2(0f, s_wheel * 10f);
-        public static bool anyKey => s_held.Count > 0;
-        public static bool anyKeyDown => s_down.Count > 0;
 
         public static bool GetKey(KeyCode key) => s_held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => s_down.Contains(key);
         public static bool GetKeyUp(KeyCode key) => s_up.Contains(key);
-        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
 
         public static float GetAxis(string axis)
         {
@@ -211,7 +193,6 @@ namespace UnityEngine
                 default: return 0f;
             }
         }
-        public static float GetAxisRaw(string axis) => GetAxis(axis);
 
         static void Later(int frame, Action a)
         {
@@ -237,8 +218,8 @@ namespace UnityEngine
             pointer = new Vector2(x, y);
             s_down.Add(KeyCode.Mouse0);
             s_up.Add(KeyCode.Mouse0);
-            s_events.Add(new Event { type = EventType.MouseDown, button = 0, clickCount = 1, mousePosition = pointer });
-            s_events.Add(new Event { type = EventType.MouseUp, button = 0, clickCount = 1, mousePosition = pointer });
+            s_events.Add(new Event { type = EventType.MouseDown, button = 0, mousePosition = pointer });
+            s_events.Add(new Event { type = EventType.MouseUp, button = 0, mousePosition = pointer });
         });
 
         /// <summary>Moves the mouse: the pointer moves unless the cursor is locked, and the axes
@@ -265,7 +246,7 @@ namespace UnityEngine
             if (!s_held.Add(key)) return;
             s_down.Add(key);
             if (key >= KeyCode.Mouse0 && key <= KeyCode.Mouse6)
-                s_events.Add(new Event { type = EventType.MouseDown, button = key - KeyCode.Mouse0, clickCount = 1, mousePosition = pointer });
+                s_events.Add(new Event { type = EventType.MouseDown, button = key - KeyCode.Mouse0, mousePosition = pointer });
             else
                 s_events.Add(new Event { type = EventType.KeyDown, keyCode = key, character = CharOf(key), mousePosition = pointer });
         }
@@ -275,7 +256,7 @@ namespace UnityEngine
             if (!s_held.Remove(key)) return;
             s_up.Add(key);
             if (key >= KeyCode.Mouse0 && key <= KeyCode.Mouse6)
-                s_events.Add(new Event { type = EventType.MouseUp, button = key - KeyCode.Mouse0, clickCount = 1, mousePosition = pointer });
+                s_events.Add(new Event { type = EventType.MouseUp, button = key - KeyCode.Mouse0, mousePosition = pointer });
             else
                 s_events.Add(new Event { type = EventType.KeyUp, keyCode = key, mousePosition = pointer });
         }
@@ -295,19 +276,10 @@ namespace UnityEngine
             foreach (var a in step) a();
         }
 
-        /// <summary>Whether input is still queued for later frames.</summary>
-        public static bool Pending => s_steps.Count > 0;
-
         internal static List<Event> TakeEvents()
         {
             var e = new List<Event>(s_events);
             s_events.Clear();
-            foreach (var ev in e)
-            {
-                ev.shift = GetKey(KeyCode.LeftShift) || GetKey(KeyCode.RightShift);
-                ev.alt = GetKey(KeyCode.LeftAlt) || GetKey(KeyCode.RightAlt);
-                ev.control = GetKey(KeyCode.LeftControl) || GetKey(KeyCode.RightControl);
-            }
             return e;
         }
 
@@ -342,10 +314,8 @@ namespace UnityEngine
     {
         /// <summary>Where the engine's log goes: the host prints it.</summary>
         public static Action<LogType, string> Sink = (type, text) => System.Console.Error.WriteLine("[Unity " + type + "] " + text);
-        public static void Log(object message) => Sink(LogType.Log, message?.ToString());
         public static void LogWarning(object message) => Sink(LogType.Warning, message?.ToString());
         public static void LogError(object message) => Sink(LogType.Error, message?.ToString());
-        public static void LogException(Exception e) => Engine.LogException(e);
     }
 
     public static class Resources
@@ -360,21 +330,12 @@ namespace UnityEngine
             "piece", "terrain", "item", "ghost", "character_trigger", "static_solid", "piece_nonsolid", "character_ghost",
             "hitbox", "skybox", "Default_small", "WaterVolume", "weapon", "blocker", "pathblocker", "viewblock", "character_net",
             "character_noenv", "vehicle", "", "", "smoke" };
-        public int value;
         public static int NameToLayer(string name) => Array.IndexOf(Names, name);
-        public static string LayerToName(int layer) => layer >= 0 && layer < Names.Length ? Names[layer] : "";
-        public static int GetMask(params string[] names) => names.Select(NameToLayer).Where(i => i >= 0).Aggregate(0, (m, i) => m | (1 << i));
-        public static implicit operator int(LayerMask m) => m.value;
     }
 
     public static class PlayerPrefs
     {
         static readonly Dictionary<string, object> s_values = new Dictionary<string, object>();
         public static float GetFloat(string key, float defaultValue = 0f) => s_values.TryGetValue(key, out var v) && v is float f ? f : defaultValue;
-        public static void SetFloat(string key, float value) => s_values[key] = value;
-        public static int GetInt(string key, int defaultValue = 0) => s_values.TryGetValue(key, out var v) && v is int i ? i : defaultValue;
-        public static void SetInt(string key, int value) => s_values[key] = value;
-        public static string GetString(string key, string defaultValue = "") => s_values.TryGetValue(key, out var v) && v is string s ? s : defaultValue;
-        public static void SetString(string key, string value) => s_values[key] = value;
     }
 }

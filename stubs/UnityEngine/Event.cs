@@ -29,13 +29,7 @@ namespace UnityEngine
         public Vector2 mousePosition { get => IMGUI.ToLocal(screenMouse); set => screenMouse = IMGUI.ToScreen(value); }
         public Vector2 delta { get; set; }
         public int button { get; set; }
-        public int clickCount { get; set; }
-        public bool shift { get; set; }
-        public bool alt { get; set; }
-        public bool control { get; set; }
         public bool isMouse => rawType == EventType.MouseDown || rawType == EventType.MouseUp || rawType == EventType.MouseDrag || rawType == EventType.MouseMove;
-        public bool isKey => rawType == EventType.KeyDown || rawType == EventType.KeyUp;
-        public bool isScrollWheel => rawType == EventType.ScrollWheel;
 
         public void Use()
         {

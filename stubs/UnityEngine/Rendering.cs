@@ -50,10 +50,7 @@ namespace UnityEngine
             return id;
         }
 
-        public static void SetGlobalColor(string name, Color value) => SetGlobalColor(PropertyToID(name), value);
         public static void SetGlobalColor(int nameID, Color value) => s_globalColors[nameID] = value;
-        public static Color GetGlobalColor(string name) => GetGlobalColor(PropertyToID(name));
-        public static Color GetGlobalColor(int nameID) => s_globalColors.TryGetValue(nameID, out var c) ? c : Color.clear;
     }
 
     public class Material : Object
@@ -62,7 +59,6 @@ namespace UnityEngine
         List<string> m_names = new List<string>();
         List<object> m_values = new List<object>();
         List<string> m_keywords = new List<string>();
-        internal Renderer m_owner;
 
         Material() { }
 
@@ -100,11 +96,8 @@ namespace UnityEngine
         public void SetTexture(string name, Texture value) => Set(name, value);
         public Texture GetTexture(string name) => Get(name) as Texture;
         public void SetInt(string name, int value) => Set(name, value);
-        public int GetInt(string name) => Get(name) is int i ? i : 0;
 
         public void EnableKeyword(string keyword) { if (!m_keywords.Contains(keyword)) m_keywords.Add(keyword); }
-        public void DisableKeyword(string keyword) => m_keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => m_keywords.Contains(keyword);
     }
 
     public struct Bounds
@@ -132,7 +125,6 @@ namespace UnityEngine
 
         public IndexFormat indexFormat { get; set; }
         public Bounds bounds { get; set; }
-        public int vertexCount => m_vertices.Length;
 
         public Vector3[] vertices
         {
@@ -177,20 +169,8 @@ namespace UnityEngine
         public bool enabled { get; set; } = true;
         public Material sharedMaterial { get; set; }
 
-        /// <summary>The renderer's own copy of its material, made on first access.</summary>
         public Material material
         {
-            get
-            {
-                var shared = sharedMaterial;
-                if (shared == null) return null;
-                if (!ReferenceEquals(shared.m_owner, this))
-                {
-                    shared = new Material(shared) { name = shared.name + " (Instance)", m_owner = this };
-                    sharedMaterial = shared;
-                }
-                return shared;
-            }
             set => sharedMaterial = value;
         }
     }
@@ -234,27 +214,11 @@ namespace UnityEngine
         /// <summary>The first enabled camera tagged "MainCamera".</summary>
         public static Camera main => Live.OfType<Camera>().FirstOrDefault(c => c.isActiveAndEnabled && c.CompareTag("MainCamera"));
 
-        public int pixelWidth => targetTexture != null ? targetTexture.width : Screen.width;
-        public int pixelHeight => targetTexture != null ? targetTexture.height : Screen.height;
-        public float aspect => pixelHeight > 0 ? (float)pixelWidth / pixelHeight : 1f;
-
         /// <summary>Draws into the target texture: with no renderer, the clear is all there is (the
         /// sky is the background colour). Depth-only and no clear leave the pixels.</summary>
         public void Render()
         {
             if (targetTexture != null && (clearFlags == CameraClearFlags.Skybox || clearFlags == CameraClearFlags.SolidColor))
                 targetTexture.Fill(backgroundColor);
-        }
-
-        /// <summary>The ray from the near plane through a viewport point (0..1, bottom-left origin).</summary>
-        public Ray ViewportPointToRay(Vector3 pos)
-        {
-            float t = (float)Math.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
-            var local = new Vector3((pos.x * 2f - 1f) * t * aspect, (pos.y * 2f - 1f) * t, 1f);
-            Quaternion rot = transform.rotation;
-            return new Ray(transform.position + rot * (local * nearClipPlane), rot * local);
-        }
-
-        public Ray ScreenPointToRay(Vector3 pos) => ViewportPointToRay(new Vector3(pos.x / pixelWidth, pos.y / pixelHeight, pos.z));
-    }
+        }    }
 }
