@@ -1,8 +1,7 @@
 // Stand-in for the BepInEx mod loader's chainloader (BepInEx.dll): finds the plugin types of plugin
 // dlls, honours BepInProcess and BepInDependency, fills PluginInfos and puts each plugin on its own
-// GameObject. Host API: Initialize(gameExePath) (or Paths.SetGameRoot(dir)) sets the game folder,
-// Start() loads every dll under BepInEx/plugins, LoadPlugins(dllPaths) the given ones, Reset()
-// destroys the plugins and empties PluginInfos.
+// GameObject. Host API: Paths.SetGameRoot(dir) sets the game folder, Start() loads every dll under
+// BepInEx/plugins, LoadPlugins(dllPaths) the given ones.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -22,13 +21,6 @@ namespace BepInEx.Bootstrap
         [ThreadStatic] internal static PluginInfo Loading;
 
         static ManualLogSource Log => Logger.Loader;
-
-        /// <summary>The game folder is the exe's; BepInProcess is matched against its name.</summary>
-        public static void Initialize(string gameExePath)
-        {
-            Paths.SetGameRoot(Path.GetDirectoryName(Path.GetFullPath(gameExePath)));
-            Paths.ProcessName = Path.GetFileNameWithoutExtension(gameExePath);
-        }
 
         /// <summary>Loads the plugins of every dll in Paths.PluginPath and its folders.</summary>
         public static IList<PluginInfo> Start()
@@ -76,15 +68,13 @@ namespace BepInEx.Bootstrap
                     Log.LogWarning($"Skipping [{info}] because of process filters ({string.Join(", ", info.Processes.Select(p => p.ProcessName).ToArray())})");
                 else if (missing.Length > 0)
                     Log.LogError($"Could not load [{info}] because it has missing dependencies: " +
-                        string.Join(", ", missing.Select(d => d.DependencyGUID + (d.MinimumVersion != null ? " (v" + d.MinimumVersion + " or newer)" : "")).ToArray()));
+                        string.Join(", ", missing.Select(d => d.DependencyGUID).ToArray()));
                 else if (Load(info)) loaded.Add(info);
             }
             return loaded;
         }
 
-        static bool Present(BepInDependency d) =>
-            PluginInfos.TryGetValue(d.DependencyGUID, out var dep)
-            && (d.MinimumVersion == null || (dep.Metadata.Version != null && dep.Metadata.Version >= d.MinimumVersion));
+        static bool Present(BepInDependency d) => PluginInfos.ContainsKey(d.DependencyGUID);
 
         static bool Load(PluginInfo info)
         {
@@ -106,16 +96,6 @@ namespace BepInEx.Bootstrap
                 return false;
             }
             finally { Loading = null; }
-        }
-
-        /// <summary>Destroys the plugins' GameObjects at once (OnDestroy runs now), last first, and
-        /// empties PluginInfos.</summary>
-        public static void Reset()
-        {
-            foreach (var info in PluginInfos.Values.Reverse().ToArray())
-                if (info.Instance != null) UnityEngine.Object.DestroyImmediate(info.Instance.gameObject);
-            PluginInfos.Clear();
-            Loading = null;
         }
     }
 }

@@ -1,6 +1,6 @@
 // Stand-in for the BepInEx mod loader's configuration (BepInEx.dll): ConfigFile keeps a plugin's
 // settings in BepInEx/config/<GUID>.cfg as [Section] and "Key = Value" lines; ConfigEntry<T> with
-// its change event and range clamping; the text form of each stored type; KeyboardShortcut.
+// its range clamping; the text form of each stored type; KeyboardShortcut.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -26,13 +26,11 @@ namespace BepInEx.Configuration
     {
         public string Description { get; }
         public AcceptableValueBase AcceptableValues { get; }
-        public object[] Tags { get; }
 
-        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
+        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null)
         {
             Description = description ?? "";
             AcceptableValues = acceptableValues;
-            Tags = tags ?? new object[0];
         }
     }
 
@@ -101,14 +99,12 @@ namespace BepInEx.Configuration
     {
         T _value;
 
-        public event EventHandler SettingChanged;
-
         internal ConfigEntry(ConfigFile file, ConfigDefinition definition, T defaultValue, ConfigDescription description)
             : base(file, definition, typeof(T), defaultValue, description) { _value = Clamp(defaultValue); }
 
         T Clamp(T v) => Description.AcceptableValues != null ? (T)Description.AcceptableValues.Clamp(v) : v;
 
-        /// <summary>Clamped; a change raises SettingChanged and saves the file if SaveOnConfigSet.</summary>
+        /// <summary>Clamped; a change saves the file if SaveOnConfigSet.</summary>
         public T Value
         {
             get => _value;
@@ -117,7 +113,6 @@ namespace BepInEx.Configuration
                 value = Clamp(value);
                 if (EqualityComparer<T>.Default.Equals(_value, value)) return;
                 _value = value;
-                SettingChanged?.Invoke(this, EventArgs.Empty);
                 ConfigFile.Changed();
             }
         }
@@ -277,10 +272,8 @@ namespace BepInEx.Configuration
         public KeyCode MainKey { get; }
         public IEnumerable<KeyCode> Modifiers => _modifiers ?? new KeyCode[0];
 
-        /// <summary>The main key went down this frame (IsUp: up; IsPressed: is held), every modifier held.</summary>
+        /// <summary>The main key went down this frame, every modifier held.</summary>
         public bool IsDown() => MainKey != KeyCode.None && Input.GetKeyDown(MainKey) && Modifiers.All(Input.GetKey);
-        public bool IsPressed() => MainKey != KeyCode.None && Input.GetKey(MainKey) && Modifiers.All(Input.GetKey);
-        public bool IsUp() => MainKey != KeyCode.None && Input.GetKeyUp(MainKey) && Modifiers.All(Input.GetKey);
 
         /// <summary>"Home", "H + LeftControl"; "None" for Empty.</summary>
         public override string ToString() =>

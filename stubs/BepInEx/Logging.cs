@@ -1,6 +1,5 @@
 // Stand-in for the BepInEx mod loader's logging (BepInEx.dll): named log sources whose lines go to
-// the console as "[Info   :Odin's Eye] text" and are kept, with an event, so a host or test can read
-// what was logged.
+// the console as "[Info   :Odin's Eye] text" and are kept so a host or test can read what was logged.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -31,7 +30,6 @@ namespace BepInEx.Logging
     public class ManualLogSource
     {
         public string SourceName { get; }
-        public event EventHandler<LogEventArgs> LogEvent;
 
         public ManualLogSource(string sourceName) { SourceName = sourceName; }
 
@@ -39,13 +37,10 @@ namespace BepInEx.Logging
         {
             var e = new LogEventArgs(data, level, this);
             Logger.Write(e);
-            LogEvent?.Invoke(this, e);
         }
 
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
         public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }
@@ -58,21 +53,16 @@ namespace BepInEx.Logging
         /// <summary>Levels written to stdout; as BepInEx's console, all but Debug. None silences it.</summary>
         public static LogLevel ConsoleLevels = LogLevel.All & ~LogLevel.Debug;
 
-        /// <summary>Raised for every line of every source, on the thread that logged it.</summary>
-        public static event Action<LogEventArgs> LogWritten;
-
         /// <summary>The loader's own source, for what it says about loading and config files.</summary>
         internal static readonly ManualLogSource Loader = new ManualLogSource("BepInEx");
 
         public static ManualLogSource CreateLogSource(string sourceName) => new ManualLogSource(sourceName);
 
-        /// <summary>Every line logged since the start or the last Clear, all levels.</summary>
+        /// <summary>Every line logged since the start, all levels.</summary>
         public static LogEventArgs[] Entries { get { lock (s_entries) return s_entries.ToArray(); } }
 
         /// <summary>The same, each as the console shows it.</summary>
         public static string[] Lines => Entries.Select(e => e.ToString()).ToArray();
-
-        public static void Clear() { lock (s_entries) s_entries.Clear(); }
 
         internal static void Write(LogEventArgs e)
         {
@@ -81,7 +71,6 @@ namespace BepInEx.Logging
                 s_entries.Add(e);
                 if ((ConsoleLevels & e.Level) != 0) System.Console.Out.WriteLine(e.ToString());
             }
-            LogWritten?.Invoke(e);
         }
     }
 }

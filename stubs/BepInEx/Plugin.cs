@@ -34,7 +34,7 @@ namespace BepInEx
         public BepInProcess(string ProcessName) { this.ProcessName = ProcessName; }
     }
 
-    /// <summary>A plugin this one loads after; a hard one must be there (at the minimum version).</summary>
+    /// <summary>A plugin this one loads after; a hard one must be there.</summary>
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class BepInDependency : Attribute
     {
@@ -43,17 +43,11 @@ namespace BepInEx
 
         public string DependencyGUID { get; }
         public DependencyFlags Flags { get; }
-        public Version MinimumVersion { get; }
 
         public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
         {
             this.DependencyGUID = DependencyGUID;
             this.Flags = Flags;
-        }
-
-        public BepInDependency(string DependencyGUID, string MinimumDependencyVersion) : this(DependencyGUID)
-        {
-            MinimumVersion = System.Version.TryParse(MinimumDependencyVersion, out var v) ? v : null;
         }
     }
 
@@ -105,7 +99,7 @@ namespace BepInEx
         /// <summary>The game's folder: the current folder until a host sets it.</summary>
         public static string GameRootPath { get; private set; } = Directory.GetCurrentDirectory();
         /// <summary>The game's process name without extension, which BepInProcess is matched against.</summary>
-        public static string ProcessName { get; internal set; } = "valheim";
+        public static string ProcessName { get; } = "valheim";
         public static string BepInExRootPath => Path.Combine(GameRootPath, "BepInEx");
         public static string PluginPath => Path.Combine(BepInExRootPath, "plugins");
         public static string ConfigPath => Path.Combine(BepInExRootPath, "config");

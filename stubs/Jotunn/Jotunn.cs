@@ -41,7 +41,6 @@ namespace Jotunn.Entities
     {
         public GameObject PiecePrefab { get; }
         public Piece Piece { get; }
-        public bool FixReference { get; set; }
         public string PieceTable { get; set; }
         public string Category { get; set; }
 
@@ -49,7 +48,6 @@ namespace Jotunn.Entities
         {
             PiecePrefab = piecePrefab;
             Piece = piecePrefab.GetComponent<Piece>();
-            FixReference = fixReference;
             PieceTable = pieceConfig.PieceTable;
             Category = pieceConfig.Category;
             if (Piece == null) return;

@@ -229,7 +229,6 @@ public class BaseAI : MonoBehaviour
     public void SetAlerted(bool alert) => m_alerted = alert;
     public Character GetTargetCreature() => m_targetCreature;
     public bool IsAggravated() => m_aggravated;
-    public void SetAggravated(bool aggravated) => m_aggravated = aggravated;
 
     protected void MoveTowards(Vector3 point, float speed, float dt)
     {

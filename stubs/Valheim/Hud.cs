@@ -13,7 +13,6 @@ public partial class Terminal : MonoBehaviour
     public class ConsoleEventArgs
     {
         public string[] Args;
-        public string FullLine;
         public Terminal Context;
         public int Length => Args.Length;
         public string this[int i] => Args[i];
@@ -24,7 +23,6 @@ public partial class Terminal : MonoBehaviour
         public string Command;
         public string Description;
         public bool IsCheat;
-        public bool IsNetwork;
         public bool OnlyServer;
         public bool IsSecret;
         public bool RemoteCommand;
@@ -101,7 +99,7 @@ public partial class Terminal : MonoBehaviour
             if (!silentFail) AddString("'" + args[0] + "' is not valid in the current context.");
             return;
         }
-        command.m_action(new ConsoleEventArgs { Args = args, FullLine = text, Context = this });
+        command.m_action(new ConsoleEventArgs { Args = args, Context = this });
     }
 }
 
@@ -301,14 +299,10 @@ public class Localization
 
 public class Game : MonoBehaviour
 {
-    public static Game instance;
     /// <summary>The world's own skill gain rate (a world modifier).</summary>
     public static float m_skillGainRate = 1f;
     /// <summary>The difficulty scale set by the players command, 0 for the real count.</summary>
     public static int m_forcePlayers;
-
-    void Awake() => instance = this;
-    void OnDestroy() { if (instance == this) instance = null; }
 }
 
 public class PlayerProfile

@@ -102,7 +102,6 @@ public class Inventory
     public Inventory(string name, int w, int h) { m_name = name; m_width = w; m_height = h; }
 
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
-    public int NrOfItems() => m_inventory.Count;
     public bool HaveEmptySlot() => m_inventory.Count < m_width * m_height;
     public float GetTotalWeight() => m_inventory.Sum(i => i.GetWeight());
     public int CountItems(string name) => m_inventory.Where(i => i.m_shared.m_name == name).Sum(i => i.m_stack);
@@ -152,8 +151,6 @@ public class Inventory
         return true;
     }
 
-    public bool RemoveItem(ItemDrop.ItemData item) => m_inventory.Remove(item);
-
     public void RemoveItem(string name, int amount)
     {
         foreach (var i in m_inventory.Where(i => i.m_shared.m_name == name).ToList())
@@ -179,7 +176,6 @@ public class ObjectDB : MonoBehaviour
     void OnDestroy() { if (instance == this) instance = null; }
 
     public GameObject GetItemPrefab(string name) => m_items.FirstOrDefault(g => g != null && g.name == name);
-    public GameObject GetItemPrefab(int hash) => m_items.FirstOrDefault(g => g != null && g.name.GetStableHashCode() == hash);
     public StatusEffect GetStatusEffect(int nameHash) => m_StatusEffects.FirstOrDefault(s => s != null && s.NameHash() == nameHash);
 }
 

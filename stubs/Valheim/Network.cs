@@ -1,5 +1,5 @@
 // Stand-in for the game's network layer (assembly_valheim): ZNet, ZDOs with their values, ZDOMan,
-// ZNetView with local RPCs, ZNetScene with its prefabs and instances. One machine: every RPC is
+// ZNetView with local RPCs, ZNetScene with its prefabs. One machine: every RPC is
 // delivered here, and this session owns what it creates.
 using System;
 using System.Collections.Generic;
@@ -39,7 +39,6 @@ public class ZDO
 {
     public ZDOID m_uid;
     public bool Persistent = true;
-    public int m_prefab;
     internal bool m_valid = true;
     long m_owner;
     Vector3 m_position;
@@ -48,10 +47,8 @@ public class ZDO
     public long GetOwner() => m_owner;
     public void SetOwner(long owner) => m_owner = owner;
     public bool IsOwner() => m_owner == ZDOMan.GetSessionID();
-    public bool HasOwner() => m_owner != 0L;
     public Vector3 GetPosition() => m_position;
     public void SetPosition(Vector3 position) => m_position = position;
-    public int GetPrefab() => m_prefab;
     public bool IsValid() => m_valid;
 
     T Get<T>(int hash, T defaultValue)
@@ -67,23 +64,19 @@ public class ZDO
     public float GetFloat(int hash, float defaultValue = 0f) => Get(hash, defaultValue);
     public int GetInt(string name, int defaultValue = 0) => Get(name.GetStableHashCode(), defaultValue);
     public int GetInt(int hash, int defaultValue = 0) => Get(hash, defaultValue);
-    public long GetLong(string name, long defaultValue = 0L) => Get(name.GetStableHashCode(), defaultValue);
     public long GetLong(int hash, long defaultValue = 0L) => Get(hash, defaultValue);
     public bool GetBool(string name, bool defaultValue = false) => Get(name.GetStableHashCode(), defaultValue);
     public bool GetBool(int hash, bool defaultValue = false) => Get(hash, defaultValue);
-    public Vector3 GetVec3(int hash, Vector3 defaultValue) => Get(hash, defaultValue);
 
     public void Set(string name, string value) => m_values[name.GetStableHashCode()] = value;
     public void Set(string name, float value) => m_values[name.GetStableHashCode()] = value;
     public void Set(string name, int value) => m_values[name.GetStableHashCode()] = value;
-    public void Set(string name, long value) => m_values[name.GetStableHashCode()] = value;
     public void Set(string name, bool value) => m_values[name.GetStableHashCode()] = value;
     public void Set(int hash, string value) => m_values[hash] = value;
     public void Set(int hash, float value) => m_values[hash] = value;
     public void Set(int hash, int value) => m_values[hash] = value;
     public void Set(int hash, long value) => m_values[hash] = value;
     public void Set(int hash, bool value) => m_values[hash] = value;
-    public void Set(int hash, Vector3 value) => m_values[hash] = value;
 }
 
 /// <summary>The names of the ZDO values the game keeps, as their hashes.</summary>
@@ -100,7 +93,6 @@ public static class ZDOVars
     public static readonly int s_fuel = "fuel".GetStableHashCode();
     public static readonly int s_queued = "queued".GetStableHashCode();
     public static readonly int s_plantTime = "plantTime".GetStableHashCode();
-    public static readonly int s_snow = "snow".GetStableHashCode();
 }
 
 public class ZDOMan
@@ -144,13 +136,6 @@ public class ZNetView : MonoBehaviour
         if (ZDOMan.instance == null) return;
         m_zdo = ZDOMan.instance.CreateNewZDO(transform.position);
         m_zdo.Persistent = m_persistent;
-        m_zdo.m_prefab = Utils.GetPrefabName(gameObject).GetStableHashCode();
-        ZNetScene.instance?.AddInstance(m_zdo, this);
-    }
-
-    void OnDestroy()
-    {
-        if (m_zdo != null) ZNetScene.instance?.RemoveInstance(m_zdo);
     }
 
     public ZDO GetZDO() => m_zdo;
@@ -158,9 +143,7 @@ public class ZNetView : MonoBehaviour
     public bool IsOwner() => IsValid() && m_zdo.IsOwner();
     public void ClaimOwnership() { if (IsValid()) m_zdo.SetOwner(ZDOMan.GetSessionID()); }
 
-    public void Register(string name, Action<long> f) => m_functions[name] = f;
     public void Register<T>(string name, Action<long, T> f) => m_functions[name] = f;
-    public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[name] = f;
 
     /// <summary>Runs the RPC here at once: every peer of this one-machine game is this one.</summary>
     public void InvokeRPC(long target, string method, params object[] parameters)
@@ -172,8 +155,6 @@ public class ZNetView : MonoBehaviour
         f.DynamicInvoke(args);
     }
 
-    public void InvokeRPC(string method, params object[] parameters) => InvokeRPC(Everybody, method, parameters);
-
     /// <summary>Removes the object from the world, its ZDO with it.</summary>
     public void Destroy() => ZNetScene.instance.Destroy(gameObject);
 }
@@ -184,7 +165,6 @@ public class ZNetScene : MonoBehaviour
     public List<GameObject> m_prefabs = new List<GameObject>();
     public List<GameObject> m_nonNetViewPrefabs = new List<GameObject>();
     readonly Dictionary<int, GameObject> m_namedPrefabs = new Dictionary<int, GameObject>();
-    readonly Dictionary<ZDO, ZNetView> m_instances = new Dictionary<ZDO, ZNetView>();
 
     void Awake() { instance = this; }
 
@@ -207,17 +187,11 @@ public class ZNetScene : MonoBehaviour
         m_namedPrefabs[prefab.name.GetStableHashCode()] = prefab;
     }
 
-    public void AddInstance(ZDO zdo, ZNetView view) => m_instances[zdo] = view;
-    public void RemoveInstance(ZDO zdo) => m_instances.Remove(zdo);
-    public ZNetView FindInstance(ZDO zdo) => m_instances.TryGetValue(zdo, out var v) ? v : null;
-    public IEnumerable<ZNetView> Instances => m_instances.Values.Where(v => v != null).ToList();
-
     public void Destroy(GameObject go)
     {
         var view = go.GetComponent<ZNetView>();
         if (view != null && view.GetZDO() != null)
         {
-            m_instances.Remove(view.GetZDO());
             ZDOMan.instance?.DestroyZDO(view.GetZDO());
         }
         Object.Destroy(go);
@@ -231,7 +205,6 @@ public class ZNet : MonoBehaviour
     public struct PlayerInfo
     {
         public string m_name;
-        public string m_host;
         public ZDOID m_characterID;
         public CrossNetworkUserInfo m_userInfo;
         public bool m_publicPosition;
@@ -241,7 +214,6 @@ public class ZNet : MonoBehaviour
     public struct CrossNetworkUserInfo
     {
         public PlatformUserID m_id;
-        public string m_displayName;
     }
 
     public struct PlatformUserID
@@ -265,7 +237,6 @@ public class ZNet : MonoBehaviour
     void Update() => m_netTime += Time.deltaTime;
 
     public bool IsServer() => m_isServer;
-    public bool IsDedicated() => false;
     public bool LocalPlayerIsAdminOrHost() => m_isServer || m_isAdmin;
     public string GetWorldName() => m_worldName;
     public List<PlayerInfo> GetPlayerList() => m_players;

@@ -441,12 +441,7 @@ public class HoverText : MonoBehaviour { public string m_text = ""; }
 public class Container : MonoBehaviour, Hoverable, Interactable
 {
     public string m_name = "Chest";
-    public int m_width = 5, m_height = 2;
-    Inventory m_inventory;
 
-    void Awake() => m_inventory = new Inventory(m_name, m_width, m_height);
-
-    public Inventory GetInventory() => m_inventory;
     public string GetHoverName() => m_name;
     public string GetHoverText() => m_name + "\n[E] Open";
 

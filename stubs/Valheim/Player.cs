@@ -22,7 +22,6 @@ public class Player : Humanoid
 
     public string m_playerName = "Viking";
     public long m_playerID = 4242;
-    public float m_maxStamina = 100f;
     public float m_stamina = 100f;
     public float m_runStaminaDrain = 10f;
     public float m_maxCarryWeight = 300f;
@@ -91,7 +90,6 @@ public class Player : Humanoid
     public void ClearFood() => m_foods.Clear();
     public Ship GetControlledShip() => m_controlledShip;
     public float GetStamina() => m_stamina;
-    public float GetMaxStamina() => m_maxStamina;
     public float GetMaxCarryWeight() => m_maxCarryWeight;
     public bool IsRecipeKnown(string name) => m_knownRecipes.Contains(name);
     public void AddKnownRecipe(string name) => m_knownRecipes.Add(name);

@@ -149,7 +149,6 @@ public class StatusEffect : ScriptableObject
     public int NameHash() => name.GetStableHashCode();
     public StatusEffect Clone() => Object.Instantiate(this);
     public bool IsDone() => m_ttl > 0f && m_time > m_ttl;
-    public float GetRemaningTime() => m_ttl - m_time;
 
     public void ModifySkillLevel(Skills.SkillType skill, ref float level)
     {

@@ -54,7 +54,6 @@ public class ZoneSystem : MonoBehaviour
 
     public void SetGlobalKey(GlobalKeys key) => SetGlobalKey(key.ToString());
     public void RemoveGlobalKey(string name) => m_globalKeys.RemoveAll(k => KeyName(k) == KeyName(name));
-    public void ResetGlobalKeys() => m_globalKeys.Clear();
 
     public bool FindClosestLocation(string name, Vector3 point, out LocationInstance closest)
     {
@@ -111,7 +110,6 @@ public class EnvMan : MonoBehaviour
     double Now => ZNet.instance != null ? ZNet.instance.GetTimeSeconds() : 0.0;
     public float GetDayFraction() => m_debugTimeOfDay ? m_debugTime : (float)(Now % m_dayLengthSec / m_dayLengthSec);
     public int GetDay() => (int)(Now / m_dayLengthSec);
-    public bool IsNight() => GetDayFraction() < 0.25f || GetDayFraction() > 0.75f;
 
     public EnvSetup GetEnv(string name) => m_environments.FirstOrDefault(e => e.m_name == name);
     public EnvSetup GetCurrentEnvironment() =>

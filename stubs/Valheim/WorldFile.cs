@@ -6,7 +6,6 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text;
@@ -19,8 +18,6 @@ public static class WorldFile
     const BindingFlags Any = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
     static readonly Dictionary<string, GameObject> s_prefabs = new Dictionary<string, GameObject>();
     static readonly Assembly s_game = typeof(Player).Assembly;
-
-    public static void LoadFile(string path) => Load(File.ReadAllText(path));
 
     /// <summary>Unloads the world there is, if any, and loads this one.</summary>
     public static void Load(string json)
@@ -125,7 +122,7 @@ public static class WorldFile
             {
                 m_name = (string)p["name"],
                 m_characterID = (bool?)p["zdo"] ?? true ? zdo.m_uid : ZDOID.None,
-                m_userInfo = new ZNet.CrossNetworkUserInfo { m_id = new ZNet.PlatformUserID("Steam", (string)p["id"] ?? "7656" + net.m_players.Count), m_displayName = (string)p["name"] },
+                m_userInfo = new ZNet.CrossNetworkUserInfo { m_id = new ZNet.PlatformUserID("Steam", (string)p["id"] ?? "7656" + net.m_players.Count) },
                 m_publicPosition = (bool?)p["public"] ?? false,
                 m_position = (bool?)p["public"] ?? false ? Vec(p["pos"]) : Vector3.zero,
             });
@@ -304,7 +301,7 @@ public static class WorldFile
         {
             m_name = player.m_playerName,
             m_characterID = go.GetComponent<ZNetView>().GetZDO().m_uid,
-            m_userInfo = new ZNet.CrossNetworkUserInfo { m_id = new ZNet.PlatformUserID("Steam", "1"), m_displayName = player.m_playerName },
+            m_userInfo = new ZNet.CrossNetworkUserInfo { m_id = new ZNet.PlatformUserID("Steam", "1") },
             m_publicPosition = true,
         });
     }
