@@ -165,7 +165,6 @@ namespace UnityEngine
     {
         static readonly HashSet<KeyCode> s_held = new HashSet<KeyCode>();
         static readonly HashSet<KeyCode> s_down = new HashSet<KeyCode>();
-        static readonly HashSet<KeyCode> s_up = new HashSet<KeyCode>();
         // Each queued step runs at the start of a later frame, one step a frame.
         static readonly List<List<Action>> s_steps = new List<List<Action>>();
         static readonly List<Event> s_events = new List<Event>();
@@ -180,7 +179,6 @@ namespace UnityEngine
 
         public static bool GetKey(KeyCode key) => s_held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => s_down.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => s_up.Contains(key);
         public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
 
         public static float GetAxis(string axis)
@@ -217,7 +215,6 @@ namespace UnityEngine
         {
             pointer = new Vector2(x, y);
             s_down.Add(KeyCode.Mouse0);
-            s_up.Add(KeyCode.Mouse0);
             s_events.Add(new Event { type = EventType.MouseDown, button = 0, mousePosition = pointer });
             s_events.Add(new Event { type = EventType.MouseUp, button = 0, mousePosition = pointer });
         });
@@ -254,7 +251,6 @@ namespace UnityEngine
         static void Up(KeyCode key)
         {
             if (!s_held.Remove(key)) return;
-            s_up.Add(key);
             if (key >= KeyCode.Mouse0 && key <= KeyCode.Mouse6)
                 s_events.Add(new Event { type = EventType.MouseUp, button = key - KeyCode.Mouse0, mousePosition = pointer });
             else
@@ -286,7 +282,6 @@ namespace UnityEngine
         internal static void EndFrame()
         {
             s_down.Clear();
-            s_up.Clear();
             s_mouseX = s_mouseY = s_wheel = 0f;
             inputString = "";
         }
