@@ -31,7 +31,7 @@ namespace OdinsEye.Tests
         {
             Session.Cheats(w);
             ((JArray)w["player"]["inventory"]).RemoveAt(0); // the sword, not the hammer, in hand
-            ((JArray)w["objects"]).Add(JObject.Parse("{\"prefab\": \"Eikthyr\", \"pos\": [0, 0, 3]}"));
+            Session.Place(w, "{\"prefab\": \"Eikthyr\", \"pos\": [0, 0, 3]}");
         }
 
         [Fact]

@@ -72,12 +72,12 @@ namespace OdinsEye.Tests
 
         public static string Click(string text) => Click(Control(text));
 
+        /// <summary>Moves the mouse onto a screen point.</summary>
+        public static string MoveTo(Vector2 p) =>
+            Run(string.Format(CultureInfo.InvariantCulture, "mouse {0} {1}", p.x - UnityEngine.Input.pointer.x, p.y - UnityEngine.Input.pointer.y));
+
         /// <summary>Moves the mouse onto the control with this text.</summary>
-        public static string Hover(string text)
-        {
-            var p = Control(text).Rect.center;
-            return Run(string.Format(CultureInfo.InvariantCulture, "mouse {0} {1}", p.x - UnityEngine.Input.pointer.x, p.y - UnityEngine.Input.pointer.y));
-        }
+        public static string Hover(string text) => MoveTo(Control(text).Rect.center);
 
         /// <summary>Empties the tab's own search box (the last text field drawn) and types this in it.</summary>
         public static void Search(string text)

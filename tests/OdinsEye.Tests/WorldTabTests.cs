@@ -17,7 +17,8 @@ namespace OdinsEye.Tests
         /// scrolled into view from the top with the wheel over the gap between the tab's two columns.</summary>
         public static GUIRecord.Control Show(string key)
         {
-            Session.Run(F("mouse {0} {1}", 950 - UnityEngine.Input.pointer.x, 600 - UnityEngine.Input.pointer.y), "scroll 50");
+            Session.MoveTo(new Vector2(950, 600));
+            Session.Run("scroll 50");
             for (int i = 0; i < 30; i++, Session.Run("scroll -2"))
             {
                 var c = GUIRecord.LastFrame.FirstOrDefault(x => Is(x, key) && x.Rect.height >= 20);
@@ -106,7 +107,7 @@ namespace OdinsEye.Tests
         [Fact]
         public void CleanUpKillsAfterAskingRemovesClutterAndSwitchesSpawns()
         {
-            Session.OpenWithCheats(Tab.World, w => ((JArray)w["objects"]).Add(JObject.Parse("{ \"prefab\": \"Wood\", \"pos\": [3, 0, 3] }")));
+            Session.OpenWithCheats(Tab.World, w => Session.Place(w, "{ \"prefab\": \"Wood\", \"pos\": [3, 0, 3] }"));
             string[] Alive() => Character.GetAllCharacters().Where(c => !c.IsPlayer() && !c.IsDead()).Select(c => Utils.GetPrefabName(c.gameObject)).ToArray();
             Tall.Click("Kill enemies");
             Assert.Equal(4, Alive().Length);
@@ -129,7 +130,7 @@ namespace OdinsEye.Tests
         [Fact]
         public void OwnCheatsSpeedUpWhatIsWithin30mAndReport()
         {
-            Session.OpenWithCheats(Tab.World, w => ((JArray)w["objects"]).Add(JObject.Parse("{ \"prefab\": \"smelter\", \"pos\": [40, 0, 0], \"call\": { \"QueueOre\": [ \"CopperOre\" ] } }")));
+            Session.OpenWithCheats(Tab.World, w => Session.Place(w, "{ \"prefab\": \"smelter\", \"pos\": [40, 0, 0], \"call\": { \"QueueOre\": [ \"CopperOre\" ] } }"));
             Assert.Contains("message: TopLeft: Grew 1, 1 can't grow where they are", Tall.Click("Grow plants"));
             Assert.Contains("message: TopLeft: Finish production: 3 items from 1 stations, 1 fermenters ready", Tall.Click("Finish production"));
             Assert.Contains("message: TopLeft: Cook food: 1 done", Tall.Click("Cook food"));
