@@ -220,5 +220,6 @@ namespace UnityEngine
         {
             if (targetTexture != null && (clearFlags == CameraClearFlags.Skybox || clearFlags == CameraClearFlags.SolidColor))
                 targetTexture.Fill(backgroundColor);
-        }    }
+        }
+    }
 }
