@@ -330,7 +330,7 @@ namespace UnityEngine
 
     public static class PlayerPrefs
     {
-        static readonly Dictionary<string, object> s_values = new Dictionary<string, object>();
-        public static float GetFloat(string key, float defaultValue = 0f) => s_values.TryGetValue(key, out var v) && v is float f ? f : defaultValue;
+        /// <summary>Nothing stores a preference here, so each one reads as its default.</summary>
+        public static float GetFloat(string key, float defaultValue = 0f) => defaultValue;
     }
 }

@@ -28,7 +28,6 @@ namespace UnityEngine
             ["UI/Default"] = new[] { "_MainTex", "_Color", "_Stencil", "_ColorMask", "_UseUIAlphaClip" },
         };
         static readonly Dictionary<string, int> s_ids = new Dictionary<string, int>();
-        static readonly Dictionary<int, Color> s_globalColors = new Dictionary<int, Color>();
 
         internal string[] m_properties = new string[0];
 
@@ -50,7 +49,8 @@ namespace UnityEngine
             return id;
         }
 
-        public static void SetGlobalColor(int nameID, Color value) => s_globalColors[nameID] = value;
+        /// <summary>Without a renderer no shader reads a global colour, so none is kept.</summary>
+        public static void SetGlobalColor(int nameID, Color value) { }
     }
 
     public class Material : Object
