@@ -33,6 +33,7 @@ namespace OdinsEye
         private Transform m_headPivot;
         private GameObject m_visualTrophy;
         private GameObject m_eyeGlow;
+        private Material m_emberMaterial;
         private Camera m_camera;
         private GameObject m_camObject;
         
@@ -342,6 +343,11 @@ namespace OdinsEye
                 Destroy(m_eyeGlow);
                 m_eyeGlow = null;
             }
+            if (m_emberMaterial != null)
+            {
+                Destroy(m_emberMaterial);
+                m_emberMaterial = null;
+            }
 
             if (string.IsNullOrEmpty(trophyPrefabName) || ObjectDB.instance == null)
                 return;
@@ -350,11 +356,14 @@ namespace OdinsEye
             if (prefab == null)
                 return;
 
-            m_visualTrophy = UnityEngine.Object.Instantiate(prefab, transform);
+            // The copy's network view is kept from registering it, so no networked item is made.
+            ZNetView.m_forceDisableInit = true;
+            try { m_visualTrophy = UnityEngine.Object.Instantiate(prefab, transform); }
+            finally { ZNetView.m_forceDisableInit = false; }
             m_visualTrophy.name = "Mounted_" + trophyPrefabName;
 
             // Physics, item and network components are stripped, leaving a purely visual copy that
-            // cannot be picked up or registered as a separate item.
+            // cannot be picked up.
             var components = m_visualTrophy.GetComponentsInChildren<Component>(true);
             foreach (Component comp in components)
             {
@@ -401,7 +410,7 @@ namespace OdinsEye
 
             // Falls back through shaders so the embers still get a material when Unlit/Color is
             // absent.
-            Material mat = new Material(Shader.Find("Unlit/Color") ?? Shader.Find("Standard") ?? OdinsEyeGlb.FindPieceShader());
+            Material mat = m_emberMaterial = new Material(Shader.Find("Unlit/Color") ?? Shader.Find("Standard") ?? OdinsEyeGlb.FindPieceShader());
             Color emberColor = new Color(0.22f, 0.74f, 0.98f, 1.0f);
             if (mat.HasProperty("_Color"))
                 mat.color = emberColor;
@@ -411,8 +420,8 @@ namespace OdinsEye
                 mat.SetColor("_EmissionColor", emberColor * 2.0f);
             }
 
-            leftGlow.GetComponent<Renderer>().material = mat;
-            rightGlow.GetComponent<Renderer>().material = mat;
+            leftGlow.GetComponent<Renderer>().sharedMaterial = mat;
+            rightGlow.GetComponent<Renderer>().sharedMaterial = mat;
         }
 
         public List<Character> ScanThreats()

@@ -352,6 +352,7 @@ namespace OdinsEye
         {
             var cameras = new List<object>();
             var threatNames = new List<string>();
+            var filled = new ManualResetEvent(false);
 
             OdinsEyePlugin.RunOnMainThread(() =>
             {
@@ -390,7 +391,10 @@ namespace OdinsEye
                 }
             });
 
-            Thread.Sleep(30);
+            // The queue runs in order and goes on past a failing action, so this marks the lists
+            // as filled (or the callback as failed), however long the main thread takes.
+            OdinsEyePlugin.RunOnMainThread(() => filled.Set());
+            filled.WaitOne();
 
             var status = new
             {

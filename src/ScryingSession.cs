@@ -69,14 +69,16 @@ namespace OdinsEye
 
             s_sessionTimer += Time.deltaTime;
 
-            // A destroyed or disabled camera is swapped for the first listed one without reloading
-            // yaw, pitch and FOV, so the next pan or zoom applies the old camera's values to the
-            // new one.
+            // A destroyed or disabled camera is swapped for the first listed one, whose yaw, pitch
+            // and FOV are loaded as when cycling.
             if (CurrentCamera == null || !CurrentCamera.isActiveAndEnabled)
             {
                 if (OdinsEyeCamera.AllCameras.Count > 0)
                 {
                     CurrentCamera = OdinsEyeCamera.AllCameras[0];
+                    s_currentYaw = CurrentCamera.GetYaw();
+                    s_currentPitch = CurrentCamera.GetPitch();
+                    s_currentFov = CurrentCamera.GetFOV();
                 }
                 else
                 {

@@ -128,12 +128,14 @@ public class ZNetView : MonoBehaviour
 {
     public const long Everybody = 0L;
     public bool m_persistent = true;
+    /// <summary>While set, a new view makes no ZDO: the object stays out of the network.</summary>
+    public static bool m_forceDisableInit;
     ZDO m_zdo;
     readonly Dictionary<string, Delegate> m_functions = new Dictionary<string, Delegate>();
 
     void Awake()
     {
-        if (ZDOMan.instance == null) return;
+        if (m_forceDisableInit || ZDOMan.instance == null) return;
         m_zdo = ZDOMan.instance.CreateNewZDO(transform.position);
         m_zdo.Persistent = m_persistent;
     }

@@ -112,7 +112,10 @@ namespace OdinsEye.Tests
         {
             Load("[{item:'Hammer'},{item:'TrophyBoar'},{item:'TrophyDeer'}]");
             Session.Run("place DFG_OdinsEyeCam 0 0 3", "look 0 1 3");
+            // The mounted copy makes no ZDO: the next new one follows straight on from this one.
+            uint next = ZDOMan.instance.CreateNewZDO(Vector3.zero).m_uid.ID + 1;
             Assert.Contains("Mounted Boar trophy onto Odin's Eye!", Session.Run("use"));
+            Assert.Equal(next, ZDOMan.instance.CreateNewZDO(Vector3.zero).m_uid.ID);
             Assert.Equal("Hammer1 TrophyDeer1", Inventory);
             var embers = Cam().transform.Find("Mounted_TrophyBoar/EyeEmbers");
             Assert.Equal(new[] { "LeftEmber", "RightEmber" }, embers.Cast<Transform>().Select(t => t.name));

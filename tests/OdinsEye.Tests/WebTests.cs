@@ -112,6 +112,11 @@ namespace OdinsEye.Tests
             Assert.Matches(@"^\d\d:\d\d:\d\d$", (string)s["serverTime"]);
             Pick(0);
             Assert.Empty(Status()["threats"]);
+            // A slow frame: the answer waits for the main thread and still lists the cameras.
+            var late = Http.GetAsync("api/status");
+            Thread.Sleep(200);
+            for (; !late.IsCompleted; Thread.Sleep(1)) Engine.Frame();
+            Assert.Equal(2, JObject.Parse(late.Result.Content.ReadAsStringAsync().Result)["cameras"].Count());
         }
 
         [Fact]
