@@ -18,15 +18,17 @@ namespace OdinsEye.Tests
         // A stream left unread is closed at once, not drained, so the server sees its viewer go.
         static readonly HttpClient Http = new HttpClient(new SocketsHttpHandler { MaxResponseDrainSize = 0 }) { BaseAddress = new Uri($"http://127.0.0.1:{Session.WebPort}/") };
 
-        /// <summary>Sends a request, running frames until it is answered (handlers wait for the main thread).</summary>
-        static HttpResponseMessage Send(string path, string post = null, bool frames = true)
+        /// <summary>Sends a request, running frames until it is answered (handlers wait for the main thread),
+        /// the first one after this many milliseconds.</summary>
+        static HttpResponseMessage Send(string path, string post = null, bool frames = true, int late = 0)
         {
             var task = post == null ? Http.GetAsync(path) : Http.PostAsync(path, new StringContent(post));
+            Thread.Sleep(late);
             for (; frames && !task.IsCompleted; Thread.Sleep(1)) Engine.Frame();
             return task.Result;
         }
 
-        static JObject Status() => JObject.Parse(Send("api/status").Content.ReadAsStringAsync().Result);
+        static JObject Status(int late = 0) => JObject.Parse(Send("api/status", late: late).Content.ReadAsStringAsync().Result);
         static int Post(string path, string body) => (int)Send(path, body).StatusCode;
         static int Pick(object id) => Post("api/select", new JObject { ["id"] = JToken.FromObject(id) }.ToString());
         static string Pose(int id) => string.Join(" ", new[] { "yaw", "pitch", "fov" }.Select(k => Status()["cameras"][id][k]));
@@ -113,10 +115,7 @@ namespace OdinsEye.Tests
             Pick(0);
             Assert.Empty(Status()["threats"]);
             // A slow frame: the answer waits for the main thread and still lists the cameras.
-            var late = Http.GetAsync("api/status");
-            Thread.Sleep(200);
-            for (; !late.IsCompleted; Thread.Sleep(1)) Engine.Frame();
-            Assert.Equal(2, JObject.Parse(late.Result.Content.ReadAsStringAsync().Result)["cameras"].Count());
+            Assert.Equal(2, Status(late: 200)["cameras"].Count());
         }
 
         [Fact]
