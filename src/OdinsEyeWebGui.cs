@@ -395,6 +395,7 @@ namespace OdinsEye
             // as filled (or the callback as failed), however long the main thread takes.
             OdinsEyePlugin.RunOnMainThread(() => filled.Set());
             filled.WaitOne();
+            filled.Close();
 
             var status = new
             {
