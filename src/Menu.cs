@@ -87,14 +87,14 @@ internal class Menu : MonoBehaviour
 
         // Scaled by the game's UI scale, like the game's own windows, so it is the
         // same size on a 4K screen as at 1080p. Mouse positions are divided to match.
-        var sw = Ui.BeginScaled(out float sw_, out float sh);
+        var save = Ui.BeginScaled(out float sw, out float sh);
         // The finally puts back the game's matrix and skin even if a tab throws. Without it, the
         // game's own IMGUI would be drawn scaled and in this skin.
         try
-        { DrawAll(sw_, sh, sw, old); }
+        { DrawAll(sw, sh, save, old); }
         finally
         {
-            GUI.matrix = sw;
+            GUI.matrix = save;
             GUI.skin = old;
         }
     }
@@ -125,7 +125,7 @@ internal class Menu : MonoBehaviour
 
         var ev = Event.current;
         bool overList = open && (ev.isMouse || ev.type == EventType.ScrollWheel) && Search.ResultsRect(search).Contains(ev.mousePosition);
-        var passthrough = ev.type;
+        var realType = ev.type;
         // While the results list is open, the game takes its window scroll and zoom
         // off this OnGUI event, even when the mouse is over the list, so the list had
         // to close before it could scroll. Hidden from the game for that event only.
@@ -138,7 +138,7 @@ internal class Menu : MonoBehaviour
         GUI.enabled = true;
 
         // The real type is put back so DrawResults below still gets the event.
-        if (overList) ev.type = passthrough;
+        if (overList) ev.type = realType;
 
         if (Search.Focused) SearchFocused = true;
 

@@ -216,9 +216,9 @@ namespace OdinsEye
             holder.transform.localPosition = Vector3.zero;
             holder.transform.localRotation = Quaternion.identity;
 
-            for (int nodeIdx = 0; nodeIdx < root.meshes.Length; nodeIdx++)
+            for (int meshIdx = 0; meshIdx < root.meshes.Length; meshIdx++)
             {
-                var gltfMesh = root.meshes[nodeIdx];
+                var gltfMesh = root.meshes[meshIdx];
                 if (gltfMesh.primitives == null || gltfMesh.primitives.Length == 0) continue;
                 // Only the first primitive of each mesh is built, and any further primitives are
                 // ignored.
@@ -244,7 +244,7 @@ namespace OdinsEye
                 }
 
                 var mesh = new Mesh();
-                mesh.name = $"ConsolePart_{nodeIdx}";
+                mesh.name = $"ConsolePart_{meshIdx}";
                 // 32-bit indices let a console part hold more than 65535 vertices.
                 mesh.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32;
                 mesh.vertices = worldVertices;
@@ -266,7 +266,7 @@ namespace OdinsEye
                 }
                 mesh.RecalculateBounds();
 
-                GameObject child = new GameObject($"Part_{nodeIdx}");
+                GameObject child = new GameObject($"Part_{meshIdx}");
                 child.transform.SetParent(holder.transform, false);
                 child.transform.localPosition = Vector3.zero;
                 child.transform.localRotation = Quaternion.identity;
@@ -418,9 +418,9 @@ namespace OdinsEye
             cam.fieldOfView = 60f;
             cam.clearFlags = CameraClearFlags.Skybox;
 
-            for (int nodeIdx = 0; nodeIdx < root.meshes.Length; nodeIdx++)
+            for (int meshIdx = 0; meshIdx < root.meshes.Length; meshIdx++)
             {
-                var gltfMesh = root.meshes[nodeIdx];
+                var gltfMesh = root.meshes[meshIdx];
                 if (gltfMesh.primitives == null || gltfMesh.primitives.Length == 0) continue;
                 var prim = gltfMesh.primitives[0];
                 if (prim.attributes == null || prim.attributes.POSITION < 0 || prim.attributes.POSITION >= accessors.Length) continue;
@@ -431,7 +431,7 @@ namespace OdinsEye
                 int[] indices = prim.indices >= 0 && prim.indices < accessors.Length ? ReadIndicesAccessor(accessors[prim.indices], bufferViews, binData) : null;
 
                 // Any mesh not listed in HeadParts stays on the static base.
-                bool isHead = HeadParts.Contains(nodeIdx);
+                bool isHead = HeadParts.Contains(meshIdx);
                 Transform parentTx = isHead ? headPivot.transform : fixedBase.transform;
 
                 Vector3[] worldVertices = new Vector3[vertices.Length];
@@ -469,7 +469,7 @@ namespace OdinsEye
                 }
 
                 var mesh = new Mesh();
-                mesh.name = $"PartMesh_{nodeIdx}";
+                mesh.name = $"PartMesh_{meshIdx}";
                 mesh.vertices = worldVertices;
                 mesh.normals = worldNormals;
                 if (uvs != null && uvs.Length == worldVertices.Length) mesh.uv = uvs;
@@ -483,7 +483,7 @@ namespace OdinsEye
                 }
                 mesh.RecalculateBounds();
 
-                GameObject child = new GameObject($"Part_{nodeIdx}");
+                GameObject child = new GameObject($"Part_{meshIdx}");
                 child.transform.SetParent(parentTx, false);
                 child.transform.localPosition = Vector3.zero;
                 child.transform.localRotation = Quaternion.identity;

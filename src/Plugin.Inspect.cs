@@ -138,15 +138,15 @@ namespace OdinsEye
             _title = null;
             _creature = null;
 
-            Transform ray = GameCamera.instance != null ? GameCamera.instance.transform : null;
+            Transform cam = GameCamera.instance != null ? GameCamera.instance.transform : null;
             var player = Player.m_localPlayer;
-            if (ray == null || player == null) return;
+            if (cam == null || player == null) return;
 
             GameObject go = null;
             var where = Vector3.zero;
             float nearest = float.MaxValue;
             // Everything the ray passes through, so the player's own colliders can be skipped.
-            foreach (var hit in Physics.RaycastAll(ray.position, ray.forward, LookRange, ~0, QueryTriggerInteraction.Ignore))
+            foreach (var hit in Physics.RaycastAll(cam.position, cam.forward, LookRange, ~0, QueryTriggerInteraction.Ignore))
             {
                 // RaycastAll returns hits in no set order, so the nearest one is tracked by hand.
                 if (hit.distance >= nearest) continue;
@@ -177,8 +177,8 @@ namespace OdinsEye
             // The position is the object's own, but the distance is to the point the ray hit.
             Add("Position", $"{pos.x:0.0}, {pos.y:0.0}, {pos.z:0.0}   ({Vector3.Distance(player.transform.position, where):0.0} m away)");
 
-            var nviewRay = go.GetComponent<ZNetView>();
-            var zdo = nviewRay != null && nviewRay.IsValid() ? nviewRay.GetZDO() : null;
+            var netView = go.GetComponent<ZNetView>();
+            var zdo = netView != null && netView.IsValid() ? netView.GetZDO() : null;
             if (zdo != null)
             {
                 long owner = zdo.GetOwner();

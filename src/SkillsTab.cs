@@ -153,9 +153,9 @@ namespace OdinsEye;
             Player.m_localPlayer.GetSEMan().ModifySkillLevel(type, ref effective);
             // Floors both before subtracting, so level 20 with an effective 25.4 shows "+5", and
             // an effective 19.6 shows "-1".
-            int wear = Mathf.RoundToInt(Mathf.Floor(effective) - level);
-            string shown = $"<b>{level:0}</b>" + (wear > 0 ? $" <color=#9be07a>+{wear}</color>"
-                : wear < 0 ? $" <color=#ff6f55>{wear}</color>" : "");
+            int bonus = Mathf.RoundToInt(Mathf.Floor(effective) - level);
+            string shown = $"<b>{level:0}</b>" + (bonus > 0 ? $" <color=#9be07a>+{bonus}</color>"
+                : bonus < 0 ? $" <color=#ff6f55>{bonus}</color>" : "");
             Ui.Label(new Rect(bar.xMax + 8f, r.y, 78f, r.height), shown, Ui.Small);
         }
 
@@ -179,9 +179,9 @@ namespace OdinsEye;
             int level = Mathf.FloorToInt(BaseLevel(type));
             Ui.Icon(new Rect(x, y, 40f, 40f), def.m_icon);
             Ui.Label(new Rect(x + 48f, y, w - 48f, 24f), "<b>" + Name(type) + "</b>", Ui.Text);
-            float to = Levels.TryGetValue(type, out Skills.Skill s) ? s.GetLevelPercentage() : 0f;
+            float progress = Levels.TryGetValue(type, out Skills.Skill s) ? s.GetLevelPercentage() : 0f;
             Ui.Label(new Rect(x + 48f, y + 22f, w - 48f, 20f),
-                $"<color=#b9ad98>Level {level}" + (level < 100 ? $", {to * 100f:0}% to {level + 1}" : "") + "</color>",
+                $"<color=#b9ad98>Level {level}" + (level < 100 ? $", {progress * 100f:0}% to {level + 1}" : "") + "</color>",
                 Ui.Small);
             y += 48f;
             // The slider keeps the player's drag across frames until the real level moves, for
@@ -220,8 +220,8 @@ namespace OdinsEye;
             bool sped = Cheats.SkillSpeeds.TryGetValue(type, out float speed);
             // Saves and restores GUI.enabled so an already disabled panel stays disabled; the
             // buttons are only additionally disabled while cheats aren't allowed.
-            bool chosen = GUI.enabled;
-            GUI.enabled = chosen && Cheats.Allowed;
+            bool enabled = GUI.enabled;
+            GUI.enabled = enabled && Cheats.Allowed;
             float at = x + 60f;
             // Six buttons ("All" plus the five speeds) split the width left after the label and
             // the 3px gaps.
@@ -240,7 +240,7 @@ namespace OdinsEye;
                     Cheats.SetSkillSpeed(type, m);
                 }
             }
-            GUI.enabled = chosen;
+            GUI.enabled = enabled;
             y += RowH;
             return y;
         }
@@ -256,15 +256,15 @@ namespace OdinsEye;
                 Widgets.Command(r, label, line);
                 return;
             }
-            bool chosen = GUI.enabled;
-            GUI.enabled = chosen && Cheats.Allowed;
+            bool enabled = GUI.enabled;
+            GUI.enabled = enabled && Cheats.Allowed;
             if (GUI.Button(r, new GUIContent(label, "~Odin's Eye's own cheat: there's no console command for this.")))
             {
                 // Focus is dropped before acting so no text field keeps input.
                 GUIUtility.keyboardControl = 0;
                 own();
             }
-            GUI.enabled = chosen;
+            GUI.enabled = enabled;
         }
 
         // Sets the level directly on the skill the private GetSkill hands back, clamped to 0-100 and
@@ -297,8 +297,8 @@ namespace OdinsEye;
             float at = x + 92f;
             // Five buttons share the width after four 4px gaps.
             float each = (w - 92f - (Multipliers.Length - 1) * 4f) / Multipliers.Length;
-            bool chosen = GUI.enabled;
-            GUI.enabled = chosen && Cheats.Allowed;
+            bool enabled = GUI.enabled;
+            GUI.enabled = enabled && Cheats.Allowed;
             for (int i = 0; i < Multipliers.Length; i++)
             {
                 float m = Multipliers[i];
@@ -309,7 +309,7 @@ namespace OdinsEye;
                     Plugin.XpMultiplier.Value = m;
                 }
             }
-            GUI.enabled = chosen;
+            GUI.enabled = enabled;
             y += 32f;
             bool keep = Widgets.CheatSwitch(new Rect(x, y + 2f, w, 24f), "Keep skills when you die", Plugin.KeepSkills.Value);
             // The setting is only written when the switch actually changes.

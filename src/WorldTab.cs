@@ -258,11 +258,11 @@ namespace OdinsEye {
       _keyText = Widgets.SearchField(new Rect(x, y, w - 80f, Gap), _keyText, KeyControl, "Key and value, e.g. EnemyDamage 200");
       // GUI.enabled is restored afterwards so the Set button's disabled state doesn't spill into
       // later controls.
-      bool on = GUI.enabled;
-      GUI.enabled = on && _keyText.Trim().Length > 0;
+      bool enabled = GUI.enabled;
+      GUI.enabled = enabled && _keyText.Trim().Length > 0;
       // The text is cleared only when the command is sent.
       if (Widgets.Command(new Rect(x + w - 74f, y, 74f, Gap), "Set", "setkey " + _keyText.Trim())) _keyText = "";
-      GUI.enabled = on;
+      GUI.enabled = enabled;
       y += Gap + 4f;
 
       // An empty field splits to a single empty string, so no suggestions are drawn.
