@@ -183,7 +183,7 @@ internal static class AdminTab
     private static void RepairBuildings()
     {
         // Takes keyboard focus off any text field in the panel before acting.
-        UnityEngine.GUIUtility.keyboardControl = 0;
+        GUIUtility.keyboardControl = 0;
         Player me = Player.m_localPlayer;
         if (me == null) return;
 

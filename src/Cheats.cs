@@ -69,7 +69,7 @@ internal static class Cheats
         List<string> parts = new List<string>();
         foreach (KeyValuePair<Skills.SkillType, float> kv in updated)
             parts.Add(((int)kv.Key).ToString() + "=" + kv.Value.ToString(CultureInfo.InvariantCulture));
-        Plugin.SkillSpeeds.Value = String.Join(",", parts.ToArray());
+        Plugin.SkillSpeeds.Value = string.Join(",", parts.ToArray());
     }
 
     /// <summary>

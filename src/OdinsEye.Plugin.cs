@@ -76,8 +76,8 @@ namespace OdinsEye
         }
     }
 
-    [BepInEx.BepInPlugin(PluginGUID, PluginName, PluginVersion)]
-    [BepInEx.BepInDependency(Jotunn.Main.ModGuid)]
+    [BepInPlugin(PluginGUID, PluginName, PluginVersion)]
+    [BepInDependency(Jotunn.Main.ModGuid)]
     public sealed class OdinsEyePlugin : BaseUnityPlugin
     {
         public const string PluginGUID = "com.elvotia.odinseye";

@@ -447,11 +447,9 @@ namespace OdinsEye
                         float wx = (v.x - HingeRawX);
                         float wy = (v.y - HingeRawY);
                         float wz = (v.z - HingeRawZ);
-                        float sy = wy;
-                        float sz = wz;
                         // This applies the same axis mapping as the base branch, (x, y, z) to (-z,
                         // y, x). That mapping is a pure rotation, so normals use it unchanged.
-                        worldVertices[i] = new Vector3(-sz, sy, wx);
+                        worldVertices[i] = new Vector3(-wz, wy, wx);
                     }
                     else
                     {

@@ -398,8 +398,7 @@ namespace OdinsEye
 
         private static ItemDrop ResolveRequirementItem(string prefabName)
         {
-            ItemDrop cached;
-            if (s_cachedRequirementItems.TryGetValue(prefabName, out cached) && cached != null)
+            if (s_cachedRequirementItems.TryGetValue(prefabName, out ItemDrop cached) && cached != null)
                 return cached;
 
             if (ObjectDB.instance != null)

@@ -186,7 +186,7 @@ namespace OdinsEye
                 try
                 {
                     HttpListenerContext ctx = m_listener.GetContext();
-                    System.Threading.ThreadPool.QueueUserWorkItem(_ => HandleRequest(ctx));
+                    ThreadPool.QueueUserWorkItem(_ => HandleRequest(ctx));
                 }
                 catch (HttpListenerException)
                 {

@@ -56,7 +56,7 @@ namespace OdinsEye
         /// the refresh quietly does nothing.
         /// </summary>
         static readonly MethodInfo UpdatePieces =
-            AccessTools.Method(typeof(Player), "UpdateAvailablePiecesList", (Type[])null, (Type[])null);
+            AccessTools.Method(typeof(Player), "UpdateAvailablePiecesList");
 
         void Awake()
         {

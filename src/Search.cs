@@ -9,10 +9,7 @@ namespace OdinsEye
     {
         const float BoxW = 220f;
         const float ResultH = 26f;
-        /// <summary>
-        /// Kept as a float and cast to int wherever it is used.
-        /// </summary>
-        const float MaxResults = 9f;
+        const int MaxResults = 9;
         internal const string Control = "OdinsEye_Search";
 
         internal static string Text = "";
@@ -174,7 +171,7 @@ namespace OdinsEye
             }
 
             // At most nine rows are drawn. Any further matches are kept but not shown.
-            int shown = Mathf.Min(Found.Count, (int)MaxResults);
+            int shown = Mathf.Min(Found.Count, MaxResults);
             Rect panel = ResultsRect(box);
             Ui.Panel(panel);
             // With no matches, the panel still keeps one row of height (see ResultsRect) to hold
@@ -210,7 +207,7 @@ namespace OdinsEye
             // At least one row so the empty message fits. Three matches give 3 × 26 + 12 = 90
             // units; none gives 38. The panel reaches 120 units further left than the box and sits
             // 4 below it.
-            int shown = Mathf.Clamp(Found.Count, 1, (int)MaxResults);
+            int shown = Mathf.Clamp(Found.Count, 1, MaxResults);
             return new Rect(box.x - 120f, box.yMax + 4f, box.width + 120f,
                 shown * ResultH + 12f);
         }

@@ -143,11 +143,10 @@ namespace OdinsEye {
       Widgets.Header(x, ref y, w, "Boss progress");
       Widgets.Note(x, ref y, w, "World keys: unlock raids and the trader's items");
       ZoneSystem zone = ZoneSystem.instance;
-      float half2 = (w - 6f) * 0.5f;
       for (int i = 0; i < BossKeys.Length; i++) {
         bool on = zone != null && zone.GetGlobalKey(BossKeys[i]);
         // The switch shows whether the global key is set and sends setkey or removekey to flip it.
-        Widgets.Switch(new Rect(x + (i % 2) * (half2 + 6f), y + 4f, half2, Gap), BossNames[i], on,
+        Widgets.Switch(new Rect(x + (i % 2) * (half + 6f), y + 4f, half, Gap), BossNames[i], on,
           "setkey " + BossKeys[i], "removekey " + BossKeys[i]);
         // Two switches per row, so y moves down after each odd index and after the last one; seven
         // bosses take four rows.
@@ -158,9 +157,9 @@ namespace OdinsEye {
       Widgets.Header(x, ref y, w, "Unlocks");
       bool allRecipes = zone != null && zone.GetGlobalKey(GlobalKeys.AllRecipesUnlocked);
       bool allPieces = zone != null && zone.GetGlobalKey(GlobalKeys.AllPiecesUnlocked);
-      Widgets.Switch(new Rect(x, y + 4f, half2, Gap), "All recipes", allRecipes,
+      Widgets.Switch(new Rect(x, y + 4f, half, Gap), "All recipes", allRecipes,
         "setkey AllRecipesUnlocked", "removekey AllRecipesUnlocked");
-      Widgets.Switch(new Rect(x + half2 + 6f, y + 4f, half2, Gap), "All building pieces", allPieces,
+      Widgets.Switch(new Rect(x + half + 6f, y + 4f, half, Gap), "All building pieces", allPieces,
         "setkey AllPiecesUnlocked", "removekey AllPiecesUnlocked");
       y += Gap + 6f;
       Widgets.Note(x, ref y, w, "For everyone in this world while on. Crafting still needs the right station.");
