@@ -91,7 +91,7 @@ internal static class AdminTab
         // and 0 is shown as "Real".
         _players = GUI.HorizontalSlider(new Rect(x, y + 8f, w - 100f, 16f), _players, 0f, 10f);
         int shown = Mathf.RoundToInt(_players);
-        Widgets.Command(new Rect(x + w - 90f, y, 90f, RowH), shown == 0 ? "Real" : shown + " " + "players", "players " + shown, null, false);
+        Widgets.Command(new Rect(x + w - 90f, y, 90f, RowH), shown == 0 ? "Real" : shown + " players", "players " + shown, null, false);
         y += 30f;
 
         return y;
@@ -131,7 +131,7 @@ internal static class AdminTab
         string name = (_deleteName ?? "").Trim();
         // A grey hint is drawn over the field only while it is empty.
         if (name.Length == 0)
-            Ui.Label(new Rect(x + 8f, y, w - 140f, RowH), "<color=#b9ad98>" + "only names containing... (optional)" + "</color>", Ui.Small);
+            Ui.Label(new Rect(x + 8f, y, w - 140f, RowH), "<color=#b9ad98>only names containing... (optional)</color>", Ui.Small);
 
         // Prefab names have no spaces.
         int radius = Mathf.RoundToInt(_deleteRadius);

@@ -124,7 +124,7 @@ internal static class BuffsTab
 
         if (_selected == null)
         {
-            GUI.Label(new Rect(x, y, w, 40f), "<color=#b9ad98>" + "Pick a status effect to add it. Green ones are on you now." + "</color>", Widgets.Wrap);
+            GUI.Label(new Rect(x, y, w, 40f), "<color=#b9ad98>Pick a status effect to add it. Green ones are on you now.</color>", Widgets.Wrap);
             y += 44f;
         }
         else
@@ -195,13 +195,13 @@ internal static class BuffsTab
         List<Player.Food> foods = player.GetFoods();
         float fx = x;
         if (foods.Count == 0)
-            Ui.Label(new Rect(x, y, 140f, 32f), "<color=#b9ad98>" + "Nothing eaten." + "</color>", Ui.Small);
+            Ui.Label(new Rect(x, y, 140f, 32f), "<color=#b9ad98>Nothing eaten.</color>", Ui.Small);
         foreach (Player.Food food in foods)
         {
             // A food with no item passes a null icon.
             Ui.Icon(new Rect(fx, y + 2f, SearchH, SearchH), food.m_item?.GetIcon());
             Ui.Label(new Rect(fx + 30f, y, 30f, 32f),
-                "<color=" + "#b9ad98" + ">" + Mathf.CeilToInt(food.m_time / 60f) + "m</color>", Ui.Small);
+                "<color=" + Ui.Muted + ">" + Mathf.CeilToInt(food.m_time / 60f) + "m</color>", Ui.Small);
             fx += 60f;
         }
         Widgets.Command(new Rect(x + w - 120f, y + 2f, 120f, SearchH), "Empty stomach", "puke", null, false);

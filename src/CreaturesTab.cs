@@ -118,8 +118,8 @@ internal static class CreaturesTab
         bool enabled = GUI.enabled;
         GUI.enabled = enabled && Cheats.Allowed; // there's no console command for either of these, so they're ours
         // The label follows the current state, so one button both tames and untames.
-        if (GUI.Button(new(r.xMax - 122, r.y, 64, r.height), new GUIContent(c.IsTamed() ? "Untame" : "Tame", Ui.Cheat))) SetTamed(c, !c.IsTamed());
-        if (GUI.Button(new(r.xMax - 54, r.y, 54, r.height), new GUIContent("Kill", Ui.Cheat))) Kill(c);
+        if (GUI.Button(new(r.xMax - 122, r.y, 64, r.height), new GUIContent(c.IsTamed() ? "Untame" : "Tame", Widgets.OwnCheat))) SetTamed(c, !c.IsTamed());
+        if (GUI.Button(new(r.xMax - 54, r.y, 54, r.height), new GUIContent("Kill", Widgets.OwnCheat))) Kill(c);
         GUI.enabled = enabled;
     }
 

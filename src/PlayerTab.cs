@@ -154,7 +154,7 @@ namespace OdinsEye
             next = Mathf.Clamp(Mathf.Round(next / step) * step, min, max);
             // 1 is inside every range used here, so the reset needs no clamp.
             if (GUI.Button(new Rect(x + w - 50f, y, 50f, 24f),
-                    new GUIContent("x1", "~" + "Odin's Eye's own cheat: there's no console command for this.")))
+                    new GUIContent("x1", Widgets.OwnCheat)))
                 next = 1f;
             // Writes only on a real change, because every write to a config entry raises its
             // change event and, by default, saves the file.

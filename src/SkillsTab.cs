@@ -67,7 +67,7 @@ namespace OdinsEye;
             foreach (Skills.SkillDef def in skills.m_skills)
             {
                 // Keeps only the first def for each skill type.
-                if (def == null || def.m_skill == Skills.SkillType.None || (int)def.m_skill == 999
+                if (def == null || def.m_skill == Skills.SkillType.None || def.m_skill == Skills.SkillType.All
                     || Shown.Exists(d => d.m_skill == def.m_skill))
                 {
                     continue;
@@ -258,7 +258,7 @@ namespace OdinsEye;
             }
             bool enabled = GUI.enabled;
             GUI.enabled = enabled && Cheats.Allowed;
-            if (GUI.Button(r, new GUIContent(label, "~Odin's Eye's own cheat: there's no console command for this.")))
+            if (GUI.Button(r, new GUIContent(label, Widgets.OwnCheat)))
             {
                 // Focus is dropped before acting so no text field keeps input.
                 GUIUtility.keyboardControl = 0;
@@ -304,7 +304,7 @@ namespace OdinsEye;
                 float m = Multipliers[i];
                 if (Widgets.Choice(new Rect(at + i * (each + 4f), y, each, 26f), $"x{m:0}",
                     Mathf.Approximately(Plugin.XpMultiplier.Value, m),
-                    "~Odin's Eye's own cheat: there's no console command for this."))
+                    Widgets.OwnCheat))
                 {
                     Plugin.XpMultiplier.Value = m;
                 }

@@ -136,7 +136,7 @@ namespace OdinsEye
                 var spot = list[i];
                 float ry = i * RowH;
                 Ui.Label(new Rect(4f, ry, content.width - ListH, 24f),
-                    $"{spot.Name} <color={Ui.SubText}>{spot.X:0}, {spot.Z:0}</color>", Ui.Small);
+                    $"{spot.Name} <color={Ui.Muted}>{spot.X:0}, {spot.Z:0}</color>", Ui.Small);
                 // Coordinates go out rounded to whole numbers, and the height is never stored, so
                 // goto gets only x and z.
                 Widgets.Command(new Rect(content.width - 140f, ry, 70f, RowH - 3f), "Go", $"goto {spot.X:0} {spot.Z:0}");
@@ -398,7 +398,7 @@ namespace OdinsEye
 
             var band = new Rect((w - 420f) * 0.5f, 90f, 420f, 40f);
             Ui.Panel(band);
-            Ui.Label(band, $"<color={Ui.GoldHex}>Click the map to teleport there</color>  <color={Ui.SubText}>(close the map to cancel)</color>", Ui.TextCenter);
+            Ui.Label(band, $"<color={Ui.Gold}>Click the map to teleport there</color>  <color={Ui.Muted}>(close the map to cancel)</color>", Ui.TextCenter);
             // Puts back the matrix BeginScaled replaced, so later GUI drawing is unscaled.
             GUI.matrix = old;
         }

@@ -13,17 +13,10 @@ namespace OdinsEye
     {
         // Colours as they go into <color=...> tags, and as colours.
         internal const string Gold = "#e8c77e";
-        internal const string GoldHex = Gold;
         internal const string Muted = "#b9ad98";
-        internal const string SubText = Muted;
         internal const string Danger = "#ff6f55";
         internal static readonly Color GoldColor = new Color(0.910f, 0.780f, 0.494f);
         internal static readonly Color GoodColor = new Color(0.608f, 0.878f, 0.478f);
-
-        /// <summary>
-        /// The hint own-cheat buttons carry.
-        /// </summary>
-        internal const string Cheat = Widgets.OwnCheat;
 
         private static readonly Color WindowColor = new Color(0.16f, 0.14f, 0.11f, 0.97f);
         private static readonly Color InsetColor = new Color(0.09f, 0.08f, 0.06f, 0.9f);

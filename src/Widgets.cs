@@ -38,7 +38,7 @@ namespace OdinsEye
             if (string.IsNullOrEmpty(text) && !Menu.SearchFocused)
             {
                 Ui.Label(new Rect(r.x + 8f, r.y, r.width, r.height),
-                    $"<color={Ui.SubText}>{placeholder}</color>", Ui.Small);
+                    $"<color={Ui.Muted}>{placeholder}</color>", Ui.Small);
             }
             return text;
         }
@@ -157,14 +157,14 @@ namespace OdinsEye
 
         internal static void Header(float x, ref float y, float w, string text)
         {
-            Ui.Label(new Rect(x, y, w, HeaderH), $"<color={Ui.GoldHex}>{text}</color>", Ui.Text);
+            Ui.Label(new Rect(x, y, w, HeaderH), $"<color={Ui.Gold}>{text}</color>", Ui.Text);
             y += HeaderH;
         }
 
         internal static void Note(float x, ref float y, float w, string text)
         {
             // Measured, so wrapped text pushes what follows down instead of running under it.
-            var message = new GUIContent($"<color={Ui.SubText}>{text}</color>");
+            var message = new GUIContent($"<color={Ui.Muted}>{text}</color>");
             // At least 20 high, so even a short note keeps its line.
             float h = Mathf.Max(20f, Wrap.CalcHeight(message, w));
             GUI.Label(new Rect(x, y, w, h), message, Wrap);
@@ -248,7 +248,7 @@ namespace OdinsEye
         internal static bool Choice(Rect r, string label, bool selected, string tooltip = null)
         {
             // The selected one is marked by colour and bold text only.
-            return GUI.Button(r, new GUIContent(selected ? $"<color={Ui.GoldHex}><b>{label}</b></color>" : label, tooltip));
+            return GUI.Button(r, new GUIContent(selected ? $"<color={Ui.Gold}><b>{label}</b></color>" : label, tooltip));
         }
 
         // --- cheats ---------------------------------------------------------
